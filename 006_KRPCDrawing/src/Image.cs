@@ -88,7 +88,7 @@ namespace KRPC.Drawing
         void CheckExists ()
         {
             if (GameObjectState == GameObjectState.Destroyed)
-                throw new KRPC.Service.ObjectDestroyedException ("The image no longer exists, as it has been removed.");
+                throw new KRPC.Service.KRPC.ObjectDestroyedException ("The image no longer exists, as it has been removed.");
         }
 
         /// <summary>

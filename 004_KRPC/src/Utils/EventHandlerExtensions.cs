@@ -5,12 +5,12 @@ namespace KRPC.Utils {
         /// Does nothing when there are no subscribers. The handler is a parameter copy, so the
         /// check and the call see the same list.
         /// </summary>
-        public static void Invoke(EventHandler handler, object sender) {
+        public static void Invoke(this EventHandler handler, object sender) {
             if (handler != null)
                 handler(sender, EventArgs.Empty);
         }
 
-        public static void Invoke<T>(EventHandler<T> handler, object sender, T args) where T : EventArgs {
+        public static void Invoke<T>(this EventHandler<T> handler, object sender, T args) where T : EventArgs {
             if (handler != null)
                 handler(sender, args);
         }

@@ -6,6 +6,9 @@ using KRPC.Schema.KRPC;
 using KRPC.Server.ProtocolBuffers;
 using KRPC.Service.Messages;
 using KRPC.Utils;
+using Request = KRPC.Service.Messages.Request;
+using Response = KRPC.Service.Messages.Response;
+using StreamUpdate = KRPC.Service.Messages.StreamUpdate;
 using Google.Protobuf;
 
 namespace KRPC.Server.Message
@@ -103,7 +106,7 @@ namespace KRPC.Server.Message
         /// sent at once. No other writes to the transport are made while the accumulated
         /// messages are sent.
         /// </remarks>
-        protected Stream Output { get; private set; }
+        protected System.IO.Stream Output { get; private set; }
 
         /// <summary>
         /// Guards access to the transport stream.

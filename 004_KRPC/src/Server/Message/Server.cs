@@ -204,7 +204,7 @@ namespace KRPC.Server.Message
 
         internal void SessionStarted (Client client)
         {
-            OnClientConnected.Invoke (this, new ClientConnectedEventArgs<IMessageStream> (client));
+            OnClientConnected?.Invoke (this, new ClientConnectedEventArgs<IMessageStream> (client));
         }
 
         internal void SessionEnded (Client client)
@@ -222,7 +222,7 @@ namespace KRPC.Server.Message
             var ended = endedSessions.ToArray ();
             endedSessions.Clear ();
             foreach (var client in ended)
-                OnClientDisconnected.Invoke (this, new ClientDisconnectedEventArgs<IMessageStream> (client));
+                OnClientDisconnected?.Invoke (this, new ClientDisconnectedEventArgs<IMessageStream> (client));
         }
 
         /// <summary>
