@@ -21,6 +21,7 @@ namespace KRPC.Tests
         readonly Thread thread;
         volatile bool stop;
         public int Frames;
+        readonly System.Collections.Concurrent.ConcurrentQueue<Action> actions = new System.Collections.Concurrent.ConcurrentQueue<Action> ();
 
         public Running (global::KRPC.Server.Protocol protocol = global::KRPC.Server.Protocol.Protobuf_TCP, Dictionary<string, string> settings = null)
         {
@@ -35,6 +36,9 @@ namespace KRPC.Tests
             Server.Start ();
             thread = new Thread (() => {
                 while (!stop) {
+                    Action action;
+                    while (actions.TryDequeue (out action))
+                        action ();
                     global::KRPC.Core.Instance.Update ();
                     global::KRPC.Core.Instance.EndFrame ();
                     Interlocked.Increment (ref Frames);
@@ -42,6 +46,28 @@ namespace KRPC.Tests
                 }
             });
             thread.Start ();
+        }
+
+        /// <summary>
+        /// Runs the action on the frame thread between two frames, as the game's user interface
+        /// does, and returns once a whole frame has run after it.
+        /// </summary>
+        public void BetweenFrames (Action action)
+        {
+            Exception failure = null;
+            int after = -1;
+            actions.Enqueue (() => {
+                try {
+                    action ();
+                } catch (Exception e) {
+                    failure = e;
+                }
+                Volatile.Write (ref after, Volatile.Read (ref Frames) + 1);
+            });
+            while (Volatile.Read (ref after) < 0 || Volatile.Read (ref Frames) < Volatile.Read (ref after))
+                Thread.Sleep (1);
+            if (failure != null)
+                throw failure;
         }
 
         public int Port {
@@ -68,7 +94,16 @@ namespace KRPC.Tests
         {
             tcp = new TcpClient ("127.0.0.1", port);
             tcp.ReceiveTimeout = 10000;
+            tcp.NoDelay = true;
             Stream = tcp.GetStream ();
+        }
+
+        /// <summary>
+        /// A client over a stream of another transport, such as a local socket or a serial line.
+        /// </summary>
+        public Client (System.IO.Stream stream)
+        {
+            Stream = stream;
         }
 
         public void Send (Message message)
@@ -108,7 +143,10 @@ namespace KRPC.Tests
 
         public void Dispose ()
         {
-            tcp.Dispose ();
+            if (tcp != null)
+                tcp.Dispose ();
+            else
+                Stream.Dispose ();
         }
     }
 

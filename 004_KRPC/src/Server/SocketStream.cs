@@ -219,7 +219,10 @@ namespace KRPC.Server
                 Monitor.PulseAll (receivedLock);
             }
             // Closing after the locks are released ends a blocked socket read in the reader
-            // thread.
+            // thread. A queued half-close is done first, as the writer thread may not have done it
+            // yet, and a socket closed under a blocked read without it is reset, not closed.
+            if (halfCloseQueued)
+                ShutdownSend ();
             stream.Close ();
             socket.Close ();
         }
