@@ -7,7 +7,6 @@ using System.Runtime.CompilerServices;
 using StarMap.API;
 using Brutal.Logging;
 using HarmonyLib;
-using KRPC.KSA.Service;
 using KRPC.KSA.Utils;
 using KRPC.KSA.UI;
 using KSA;
@@ -498,6 +497,18 @@ namespace KRPC.KSA
         }
 
         /// <summary>
+        /// Ask the player whether to disconnect the client, and close it if they agree.
+        /// </summary>
+        internal void ConfirmDisconnect(KRPC.Server.IClient client)
+        {
+            new PromptPopup("Disconnect the client " + KRPC.Server.ClientLabel.Label(client) + "?", new[]
+                {
+                    new KeyValuePair<string,Action>("Disconnect", client.Close),
+                    new KeyValuePair<string,Action>("Cancel", () => { }),
+                });
+        }
+
+        /// <summary>
         /// Close the pending client connection request, if any.
         /// </summary>
         void CloseConnectionRequest()
@@ -595,7 +606,7 @@ namespace KRPC.KSA
         /// </summary>
         internal KRPC.Server.Server CreateServer(Configuration.Server config)
         {
-            if (config.Protocol != KRPC.Server.Protocol.Grpc)
+            if (config.Protocol != KRPC.Server.Protocol.gRPC)
                 return config.Create();
             return CreateGrpcServer(config);
         }

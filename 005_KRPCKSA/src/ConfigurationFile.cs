@@ -18,8 +18,8 @@ namespace KRPC.KSA
     internal sealed class ConfigurationFile
     {
         /// <summary>
-        /// The gRPC protocol. Not part of the <see cref="Server.Protocol"/> enum, so it is
-        /// stored in the settings file by name.
+        /// The gRPC protocol, <see cref="Server.Protocol.gRPC"/>, which is stored in the settings
+        /// file by its name.
         /// </summary>
         public const Server.Protocol GrpcProtocol = (Server.Protocol)100;
 
@@ -243,7 +243,7 @@ namespace KRPC.KSA
 
         /// <summary>
         /// Returns null when the protocol is missing or not a defined name. gRPC is matched first
-        /// because it is outside the enum. Enum.TryParse is case sensitive and also accepts numeric
+        /// by its name. Enum.TryParse is case sensitive and also accepts numeric
         /// strings, and IsDefined rejects numbers with no enum member.
         /// </summary>
         static Configuration.Server ParseServer (TomlTable table)
@@ -334,8 +334,8 @@ namespace KRPC.KSA
                 toml.Append ("\n[[servers]]\n");
                 AppendValue (toml, "id", server.Id.ToString ());
                 AppendValue (toml, "name", server.Name);
-                toml.Append ("# ProtocolBuffersOverTCP, ProtocolBuffersOverWebsockets, ProtocolBuffersOverLocalSocket,\n");
-                toml.Append ("# ProtocolBuffersOverSerialIO, JSONOverHTTP or gRPC\n");
+                toml.Append ("# Protobuf_TCP, Protobuf_WebSockets, Protobuf_LocalSocket,\n");
+                toml.Append ("# Protobuf_SerialIO, JSON_Over_HTTP or gRPC\n");
                 // gRPC is written by name to match ParseServer; the other protocols by enum name,
                 // which Enum.TryParse reads back.
                 AppendValue (toml, "protocol", server.Protocol == GrpcProtocol ? "gRPC" : server.Protocol.ToString ());

@@ -64,7 +64,7 @@ namespace KRPC.KSA.Services
             }
         }
 
-        internal override void DrawGizmos (GizmosRenderer gizmos, Camera camera)
+        internal override void DrawGizmos (GizmosRenderer gizmos, global::KSA.Camera camera)
         {
             // Projects the start direction onto the plane normal to the arc, so callers need not
             // pass a perpendicular vector.

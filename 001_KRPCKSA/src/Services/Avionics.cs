@@ -148,5 +148,10 @@ namespace KRPC.KSA.Services
                 return module.MaximumCapacity.Value ();
             }
         }
+
+        /// <summary>
+        /// The electrical energy that the battery holds now.
+        /// </summary>
+        internal float StoredEnergy => KRPC.KSA.Utils.ModuleStates.Of<global::KSA.Battery, BatteryState> (Part.InternalVehicle, module).StoredEnergy;
     }
 }

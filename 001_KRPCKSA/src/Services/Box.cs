@@ -46,7 +46,7 @@ namespace KRPC.KSA.Services
             set => rotation = value.ToRotation();
         }
 
-        internal override void DrawGizmos(GizmosRenderer gizmos, Camera camera)
+        internal override void DrawGizmos(GizmosRenderer gizmos, global::KSA.Camera camera)
         {
             // Half-extents come from each local axis turned by the box rotation and scaled by half
             // the size on that axis. For example, a size of (2, 4, 6) gives 1, 2 and 3.

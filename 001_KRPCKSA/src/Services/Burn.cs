@@ -64,7 +64,7 @@ namespace KRPC.KSA.Services
                 global::KSA.Burn candidate = null;
                 for (int i = 0; i < plan.BurnCount; i++)
                 {
-                    if (plan.TryGetBurn(i, ref candidate) && ReferenceEquals(candidate, burn))
+                    if (plan.TryGetBurn(i, out candidate) && ReferenceEquals(candidate, burn))
                         return true;
                 }
                 return false;

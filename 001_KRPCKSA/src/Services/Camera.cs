@@ -1,3 +1,4 @@
+using KRPC.KSA.Utils;
 using KRPC.Service;
 using KRPC.Service.Attributes;
 using KRPC.Utils;
@@ -39,8 +40,8 @@ namespace KRPC.KSA.Services
 		[KRPCProperty]
 		public CameraMode Mode
 		{
-			get => Viewport.Mode;
-			set => Viewport.SetCameraMode(value);
+			get => Viewport.Mode.Map<CameraMode>();
+			set => Viewport.SetCameraMode(value.Map<global::KSA.CameraMode>());
 		} // end
 
 		// The orbit view of the current mode. Other modes throw.

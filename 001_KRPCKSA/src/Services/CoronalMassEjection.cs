@@ -33,6 +33,14 @@ namespace KRPC.KSA.Services
 		} // end
 
 		/// <inheritdoc/>
+		public override bool Equals(CoronalMassEjection other)
+			=> other is not null && star == other.star && eruption.Equals(other.eruption);
+
+		/// <inheritdoc/>
+		public override int GetHashCode()
+			=> HashCode.Combine(star, eruption);
+
+		/// <inheritdoc/>
 		public GameObjectState GameObjectState
 			=> Vehicles.StateOf(star);
 

@@ -1,4 +1,5 @@
 using KRPC.Utils;
+using KRPC.KSA.Utils;
 using KRPC.Service;
 using KRPC.Service.Attributes;
 using System;
@@ -25,8 +26,8 @@ namespace KRPC.KSA.Services
 			this.vehicle = vehicle;
 			// The kitten is identified by name.
 			Kitten = new Kitten(crewEvent.Kitten.Name);
-			Stage = crewEvent.Stage;
-			Hazard = crewEvent.Hazard;
+			Stage = crewEvent.Stage.Map<CrewStage>();
+			Hazard = crewEvent.Hazard.Map<CrewHazard>();
 			// UT is fixed when the event is built: a now of 1,000 s plus 250 s remaining gives
 			// 1,250. Later calls to TimeTo count down from it.
 			UT = (now + crewEvent.Remaining).Seconds();

@@ -49,7 +49,7 @@ namespace KRPC.KSA.Services
                 if (!ModuleStateful<KeyframeAnimationModule, KeyframeAnimationModule.State, EmptyStruct, EmptyStruct>
                   .TryGetFrom (Part.InternalVehicle.Parts.States, out var states))
                     throw new InvalidOperationException ("The vehicle has no deployable parts");
-                return states.GetState (module).DeploymentState;
+                return states.GetState (module).DeploymentState.Map<DeployableState> ();
             }
         }
 

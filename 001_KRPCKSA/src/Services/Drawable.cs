@@ -75,11 +75,11 @@ namespace KRPC.KSA.Services
       Drawables.Remove (this);
     }
 
-    internal virtual void DrawGizmos (GizmosRenderer gizmos, Camera camera)
+    internal virtual void DrawGizmos (GizmosRenderer gizmos, global::KSA.Camera camera)
     {
     }
 
-    internal virtual void DrawOverlay (ImDrawListPtr drawList, Camera camera, float2 origin)
+    internal virtual void DrawOverlay (ImDrawListPtr drawList, global::KSA.Camera camera, float2 origin)
     {
     }
 
@@ -88,7 +88,7 @@ namespace KRPC.KSA.Services
       get { return new float4 (Color.R, Color.G, Color.B, 1); }
     }
 
-    protected double3 ToEgo (Camera camera, double3 position)
+    protected double3 ToEgo (global::KSA.Camera camera, double3 position)
     {
       // Positions are converted to ecliptic and then made relative to the camera.
       return camera.EclToEgo (ReferenceFrame.PositionToEcl (position));
@@ -104,7 +104,7 @@ namespace KRPC.KSA.Services
     /// Draws an arc, starting at axisA and turning towards axisB, in the plane that they span, by
     /// the given angle in radians. The axes do not need to be a unit length.
     /// </summary>
-    protected void DrawArc (GizmosRenderer gizmos, Camera camera, double3 center,
+    protected void DrawArc (GizmosRenderer gizmos, global::KSA.Camera camera, double3 center,
       double3 axisA, double3 axisB, double angle)
     {
       // One segment per 1/64 of a full turn, with at least 2. For example, 2π gives 64, π/2 gives

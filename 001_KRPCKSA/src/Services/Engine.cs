@@ -138,6 +138,8 @@ namespace KRPC.KSA.Services {
         [KRPCMethod]
         public float AvailableThrustAt (float pressure) => (float)PerformanceAt (pressure).Item1;
 
+        (double, double) PerformanceAt (float pressure) => Engines.Performance (Part.InternalVehicle, engine, true, pressure);
+
         /// <summary>
         /// Effective exhaust velocity at the given ambient pressure divided by standard gravity,
         /// in seconds.

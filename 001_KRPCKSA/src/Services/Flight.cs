@@ -9,6 +9,7 @@ using KRPC.Service.KRPC;
 using KRPC.Utils;
 using KSA;
 using QuaternionEx = KSA.QuaternionEx;
+using InvalidOperationException = KRPC.Service.KRPC.InvalidOperationException;
 
 namespace KRPC.KSA.Services {
     /// <summary>
@@ -254,7 +255,7 @@ namespace KRPC.KSA.Services {
         /// Conditions of the atmosphere surrounding the vehicle.
         /// </summary>
         [KRPCProperty]
-        public OutsideAir OutsideAir => InternalVehicle.GetOutsideAir ();
+        public OutsideAir OutsideAir => InternalVehicle.GetOutsideAir ().Map<OutsideAir> ();
 
         /// <summary>
         /// Total whole-body ionizing radiation dose rate at the vehicle's current
@@ -439,6 +440,27 @@ namespace KRPC.KSA.Services {
                 var lift = force - drag * direction;
                 return (float)lift.Length ();
             }
+        }
+
+        /// <summary>
+        /// The aerodynamic loads acting on the vehicle now, in body axes, and the direction in which
+        /// the air flows past it. All three are zero outside an atmosphere.
+        /// </summary>
+        private void AerodynamicLoads (out double3 force, out double3 torque, out double3 direction) {
+            var vehicle = InternalVehicle;
+            var parent = vehicle.Orbit.Parent;
+            var atmosphere = AtmosphereAtVehicle (out var altitude);
+            force = torque = direction = double3.Zero;
+            if (atmosphere is null)
+                return;
+            // As in SimulateAerodynamicForceAt, the atmosphere turns with the body.
+            var velocityEcl = vehicle.GetVelocityEcl () - parent.GetVelocityEcl ()
+                - double3.Cross (parent.GetAngularVelocityCce (), vehicle.GetPositionEcl () - parent.GetPositionEcl ());
+            var velocityBody = velocityEcl.Transform (QuaternionEx.Inverse (vehicle.Body2Cce));
+            var conditions = atmosphere.ComputeConditionsAtAltitude (altitude);
+            AeroLoads.Compute (vehicle, atmosphere, conditions.Density, conditions.Temperature,
+                atmosphere.Mixture.ComputeSpeedOfSound (conditions.Temperature), velocityBody, vehicle.BodyRates, out force, out torque);
+            direction = -velocityBody.NormalizeOrZero ();
         }
 
         /// <summary>

@@ -56,5 +56,12 @@ namespace KRPC.KSA.Services {
         /// </summary>
         [KRPCProperty]
         public bool Active => State.Active;
+
+        /// <summary>
+        /// Electrical power the generator supplies, in watts.
+        /// </summary>
+        internal float Power => State.Power;
+
+        private global::KSA.GeneratorState State => ModuleStates.Of<global::KSA.Generator, global::KSA.GeneratorState> (Part.InternalVehicle, module);
     }
 }

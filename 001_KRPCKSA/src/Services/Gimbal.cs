@@ -116,5 +116,7 @@ namespace KRPC.KSA.Services {
         }
 
         private static double Degrees (double radians) => radians * (180 / Math.PI);
+
+        private global::KSA.GimbalState State => ModuleStates.Of<global::KSA.Gimbal, global::KSA.GimbalState> (Part.InternalVehicle, gimbal);
     }
 }

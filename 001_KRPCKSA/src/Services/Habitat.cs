@@ -7,6 +7,7 @@ using KRPC.Utils;
 using KSA;
 using HabitatLib = global::KSA.Habitat;
 using VehicleLib = global::KSA.Vehicle;
+using InvalidOperationException = KRPC.Service.KRPC.InvalidOperationException;
 
 namespace KRPC.KSA.Services
 {

@@ -12,6 +12,7 @@ using KRPC.Service.KRPC;
 using KSA;
 using PartLib = global::KSA.Part;
 using VectorUtils = KRPC.KSA.Utils.Vectors;
+using InvalidOperationException = KRPC.Service.KRPC.InvalidOperationException;
 
 namespace KRPC.KSA.Services
 {

@@ -107,7 +107,7 @@ namespace KRPC.KSA.Services
         public DeathCause? CauseOfDeath
         {
             // The stored cause is reported only for killed kittens. Otherwise it is null.
-            get { var k = Entry; return k.Kia ? k.CauseOfDeath : (DeathCause?)null; }
+            get { var k = Entry; return k.Kia ? k.CauseOfDeath.Map<DeathCause>() : (DeathCause?)null; }
         }
 
         /// <summary>
@@ -123,7 +123,7 @@ namespace KRPC.KSA.Services
         /// </summary>
         [KRPCMethod]
         public KittenCondition Condition (LifeSupportSupply supply) =>
-            Entry.Condition.GetRung((global::KSA.LifeSupportSupply)(byte)supply, Universe.GetElapsedTime());
+            Entry.Condition.GetRung((global::KSA.LifeSupportSupply)(byte)supply, Universe.GetElapsedTime()).Map<KittenCondition>();
 
         /// <summary>
         /// Time until the condition of the given life support commodity changes, in seconds.
@@ -144,7 +144,7 @@ namespace KRPC.KSA.Services
         /// </summary>
         [KRPCProperty]
         public KittenCondition WorstCondition =>
-            Entry.Condition.GetWorstRung(Universe.GetElapsedTime(), out _);
+            Entry.Condition.GetWorstRung(Universe.GetElapsedTime(), out _).Map<KittenCondition>();
 
         /// <summary>
         /// Whether the kitten is incapacitated, by injury or radiation sickness
@@ -499,7 +499,7 @@ namespace KRPC.KSA.Services
         /// The EVA locomotion mode the kitten is in
         /// </summary>
         [KRPCProperty]
-        public LocomotionMode LocomotionMode => EvaOrThrow.LocomotionState.Mode;
+        public LocomotionMode LocomotionMode => EvaOrThrow.LocomotionState.Mode.Map<LocomotionMode>();
 
         /// <summary>
         /// The position of the kitten, in meters, in the given reference frame. If the kitten is in

@@ -133,13 +133,13 @@ namespace KRPC.KSA.Services
         /// Life support supply which limits the level
         /// </summary>
         [KRPCProperty]
-        public LifeSupportSupply LimitingSupply => Forecast.FindLimitSupply();
+        public LifeSupportSupply LimitingSupply => Forecast.FindLimitSupply().Map<LifeSupportSupply>();
 
         /// <summary>
         /// Life support level of the habitat zone
         /// </summary>
         [KRPCProperty]
-        public LifeSupportLevel Level => Forecast.Level;
+        public LifeSupportLevel Level => Forecast.Level.Map<LifeSupportLevel>();
 
         /// <summary>
         /// Time until the life support level changes, in seconds. Infinite if the level never

@@ -46,7 +46,7 @@ namespace KRPC.KSA.Services
             set => end = value.ToVector();
         }
 
-        internal override void DrawGizmos (GizmosRenderer gizmos, Camera camera)
+        internal override void DrawGizmos (GizmosRenderer gizmos, global::KSA.Camera camera)
         {
             // The ends are converted to camera space on every draw, so the line follows the
             // reference frame as it moves.

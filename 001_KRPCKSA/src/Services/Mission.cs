@@ -1,4 +1,5 @@
 using System;
+using KRPC.KSA.Utils;
 using KRPC.Service.Attributes;
 using KRPC.Utils;
 using KSA;
@@ -70,7 +71,7 @@ namespace KRPC.KSA.Services
         /// Destination of the mission
         /// </summary>
         [KRPCProperty]
-        public MissionDestination Destination => Plan.Destination;
+        public MissionDestination Destination => Plan.Destination == global::KSA.MissionDestination.OtherBody ? MissionDestination.Body : Plan.Destination.Map<MissionDestination>();
 
         /// <summary>
         /// Body the mission targets, if any
@@ -103,13 +104,13 @@ namespace KRPC.KSA.Services
         /// Arrival type of the mission
         /// </summary>
         [KRPCProperty]
-        public MissionArrival Arrival => Plan.Arrival;
+        public MissionArrival Arrival => Plan.Arrival.Map<MissionArrival>();
 
         /// <summary>
         /// Trip type of the mission
         /// </summary>
         [KRPCProperty]
-        public MissionTrip Trip => Plan.Trip;
+        public MissionTrip Trip => Plan.Trip.Map<MissionTrip>();
 
         /// <summary>
         /// Whether the duration of the mission is custom

@@ -50,8 +50,8 @@ public class MissionSupplies : Equatable<MissionSupplies>, IGameObjectState
         // The buffers are static and shared by every instance, so each run clears and refills
         // them. A result must be taken out before the next call.
         forecasts.Clear ();
-        LifeSupport.ComputeZoneForecasts (tree, tree.Moles.States, null, false,
-            LifeSupport.GetFlightAir (tree), forecasts);
+        global::KSA.LifeSupport.ComputeZoneForecasts (tree, tree.Moles.States, null, false,
+            global::KSA.LifeSupport.GetFlightAir (tree), forecasts);
         global::KSA.MissionSupplies.Compute (tree, zones, forecasts, ref legs, missions);
         global::KSA.HabitatZone internalZone = zone.InternalZone;
         // Entry i of missions belongs to zones[i], so the zone is matched by reference. The count
@@ -75,7 +75,7 @@ public class MissionSupplies : Equatable<MissionSupplies>, IGameObjectState
     /// How the mission goes: whether it lasts, runs short or demands an abort.
     /// </summary>
     [KRPCProperty]
-    public MissionSupplyVerdict Verdict => ZoneMission.Verdict;
+    public MissionSupplyVerdict Verdict => ZoneMission.Verdict.Map<MissionSupplyVerdict>();
 
     /// <summary>
     /// Missing supply, in seconds (negative for spare supply).
@@ -87,7 +87,7 @@ public class MissionSupplies : Equatable<MissionSupplies>, IGameObjectState
     /// Supply that runs out first.
     /// </summary>
     [KRPCProperty]
-    public LifeSupportSupply FirstSupply => ZoneMission.FirstSupply;
+    public LifeSupportSupply FirstSupply => ZoneMission.FirstSupply.Map<LifeSupportSupply>();
 
     /// <summary>
     /// Time, in seconds, until the given supply runs out, given the mission's

@@ -45,7 +45,7 @@ public class Parachute : Equatable<Parachute>, IGameObjectState
             // Read only for the access to the part. The value is discarded and the cached
             // parachute is used directly.
             _ = Part.InternalPart;
-            return parachute.State;
+            return parachute.State == ChuteState.Packed ? ParachuteState.Stowed : parachute.State.Map<ParachuteState> ();
         }
     }
 

@@ -210,7 +210,7 @@ public class Part : Equatable<Part>, IGameObjectState
     [KRPCProperty]
     public HighlightColor Highlight
     {
-        get => InternalPart.HighlightedForPicking;
+        get => InternalPart.HighlightedForPicking.Map<HighlightColor>();
         set
         {
             // Rejects integers that name no HighlightColor member before the numeric cast below

@@ -47,6 +47,13 @@ public partial class PowerConsumer : Equatable<PowerConsumer>, IGameObjectState
     public bool Active => State.Active;
 
     /// <summary>
+    /// Electrical power the consumer draws, in watts.
+    /// </summary>
+    internal float Power => State.Power;
+
+    PowerConsumerState State => ModuleStates.Of<global::KSA.PowerConsumer, PowerConsumerState>(Part.InternalVehicle, module);
+
+    /// <summary>
     /// Is there a power switch for the consumer.
     /// </summary>
     [KRPCProperty]

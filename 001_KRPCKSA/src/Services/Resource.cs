@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using KRPC.KSA.Utils;
 using KRPC.Utils;
 using KRPC.Service.Attributes;
 
@@ -27,7 +28,7 @@ public class Resource : Equatable<Resource>, IGameObjectState
     /// Returns one Resource per distinct substance name, so several tanks of the same substance
     /// collapse into one entry. A null part means the whole vehicle.
     /// </summary>
-    internal static IList<Resource> Of(global::KSA.Vehicle vehicle, global::KSA.Part? part)
+    internal static IList<Resource> Of(global::KSA.Vehicle vehicle, global::KSA.Part? part = null)
     {
         return Moles(vehicle, part).Select(static mole => mole.SubstancePhase.Name).Distinct()
             .Select(name => new Resource(vehicle, part, name)).ToList();

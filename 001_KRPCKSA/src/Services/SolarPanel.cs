@@ -1,4 +1,5 @@
 using System;
+using KRPC.KSA.Utils;
 using KRPC.Utils;
 using KRPC.Service.Attributes;
 
@@ -64,4 +65,11 @@ public partial class SolarPanel : Equatable<SolarPanel>, IGameObjectState
     /// </summary>
     [KRPCProperty]
     public bool Occluded => State.IsOccluded;
+
+    /// <summary>
+    /// Electrical power the panel supplies, in watts.
+    /// </summary>
+    internal float Power => State.Power;
+
+    private global::KSA.SolarPanelState State => ModuleStates.Of<global::KSA.SolarPanel, global::KSA.SolarPanelState>(Part.InternalVehicle, module);
 }

@@ -1,3 +1,5 @@
+using System;
+using KRPC.KSA.Utils;
 using KRPC.Service.Attributes;
 using KRPC.Utils;
 
@@ -78,26 +80,26 @@ public class Tank : Equatable<Tank>, IGameObjectState
 
     /// <summary>
     /// How this tank transfers propellant to other tanks of the same composition.
-    /// <see cref="TankTransferMode.Enabled"/> requires a patched KSA.
+    /// Any mode but <see cref="TankTransferMode.None"/> requires a patched KSA.
     /// </summary>
     /// <exception cref="InvalidOperationException">Thrown when another mode than the default while the API is not patched.</exception>
     [KRPCProperty]
     public TankTransferMode TransferMode
     {
-        get => InternalTank.TransferMode;
+        get => InternalTank.TransferMode.Map<TankTransferMode>();
         set
         {
             // Out-of-range numbers are rejected here because the byte cast below would otherwise
             // pass any value through.
             if (!Enum.IsDefined(value))
                 throw new ArgumentOutOfRangeException(nameof(value));
-            // Disabled is always accepted, so clients can reset the mode even without the patch.
-            if (value != TankTransferMode.Disabled && !Utils.TankTransfers.Patched)
+            // None is always accepted, so clients can reset the mode even without the patch.
+            if (value != TankTransferMode.None && !Utils.TankTransfers.Patched)
                 throw new InvalidOperationException("Tank transfers are not supported by this version of KSA");
             // The cast relies on both enums sharing the same numbering.
             var mode = (global::KSA.TankTransferMode)(byte)value;
             InternalTank.TransferMode = mode;
-            Utils.TankTransfers.Hold(Part.InternalPart, mode);
+            Utils.TankTransfers.Hold(InternalTank, mode);
         }
     }
 }

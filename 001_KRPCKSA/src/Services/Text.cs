@@ -1,3 +1,4 @@
+using System;
 using Brutal.ImGuiApi;
 using Brutal.Numerics;
 using KRPC.KSA.Utils;

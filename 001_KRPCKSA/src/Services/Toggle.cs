@@ -1,3 +1,4 @@
+using System;
 using Brutal.ImGuiApi;
 using KRPC.Service.Attributes;
 

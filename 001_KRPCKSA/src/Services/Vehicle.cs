@@ -9,6 +9,7 @@ using KRPC.Service;
 using KRPC.Service.Attributes;
 using KRPC.Service.KRPC;
 using KRPC.Utils;
+using InvalidOperationException = KRPC.Service.KRPC.InvalidOperationException;
 
 namespace KRPC.KSA.Services
 {
@@ -110,7 +111,7 @@ namespace KRPC.KSA.Services
 		/// The situation of the <paramref name="vehicle"/>.
 		/// </summary>
 		[KRPCProperty]
-		public Situation Situation => InternalVehicle.Situation;
+		public Situation Situation => InternalVehicle.Situation.Map<Situation> ();
 
 		/// <summary>
 		/// Whether the <paramref name="vehicle"/> is on rails.

@@ -48,6 +48,20 @@ namespace KRPC.KSA.Utils
             }
         }
 
+        /// <summary>
+        /// The aerodynamic force and torque on the vehicle in body axes, from its velocity relative
+        /// to the air in body axes. Only the drag model is applied, so the atmosphere, temperature
+        /// and speed of sound do not change the result.
+        /// </summary>
+        public static void Compute (Vehicle vehicle, PhysicalAtmosphere atmosphere, double density, double temperature,
+            double speedOfSound, double3 velocityBody, double3 bodyRates, out double3 forceBody, out double3 torqueBody)
+        {
+            // The air flows against the velocity, at the dynamic pressure ½ρv².
+            var speed = velocityBody.Length ();
+            ComputeDrag (vehicle.Props, 0.5 * density * speed * speed, density, -velocityBody.NormalizeOrZero (),
+                bodyRates, out forceBody, out torqueBody);
+        }
+
         static void ComputeDrag (in VehicleProperties props, double dynamicPressure, double density,
             double3 flowDirection, double3 bodyRates,
             out double3 forceBody, out double3 torqueBody)

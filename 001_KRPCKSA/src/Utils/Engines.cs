@@ -22,6 +22,40 @@ namespace KRPC.KSA.Utils
             return (data.ThrustMax.Length (), data.MassFlowRateMax);
         }
 
+        /// <summary>
+        /// The engine's state in the vehicle's per-module state table; the default state when the
+        /// vehicle has no table for engines.
+        /// </summary>
+        public static EngineControllerState State (Vehicle vehicle, EngineController engine)
+        {
+            return ModuleStateful<EngineController, EngineControllerState, EmptyStruct, EmptyStruct>.TryGetFrom (vehicle.Parts.States, out var states) ? states.GetState (engine) : default;
+        }
+
+        /// <summary>
+        /// Returns (thrust, mass flow) of the engine: what it can deliver when
+        /// <paramref name="available"/> is set, otherwise what it delivers now. The pressure
+        /// defaults to the vehicle's ambient pressure.
+        /// </summary>
+        public static (double thrust, double massFlow) Performance (Vehicle vehicle, EngineController engine, bool available, float? pressure = null)
+        {
+            var ambient = pressure ?? vehicle.PhysicsEnvironment.AtmosphericPressure;
+            return available ? Available (engine, State (vehicle, engine), vehicle.TotalMassPropsAsmb.Offset, ambient) : Firing (vehicle, engine, ambient);
+        }
+
+        /// <summary>
+        /// Sums the performance of every engine of the vehicle.
+        /// </summary>
+        public static (double thrust, double massFlow) Performance (Vehicle vehicle, bool available)
+        {
+            double thrust = 0, flow = 0;
+            foreach (var engine in vehicle.Parts.Modules.Get<EngineController> ()) {
+                var (engineThrust, engineFlow) = Performance (vehicle, engine, available);
+                thrust += engineThrust;
+                flow += engineFlow;
+            }
+            return (thrust, flow);
+        }
+
         static (double, double) Firing (Vehicle vehicle, EngineController engine, float pressure)
         {
             // A vehicle without rocket state reports zero thrust and zero flow.

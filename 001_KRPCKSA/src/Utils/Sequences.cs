@@ -34,7 +34,7 @@ namespace KRPC.KSA.Utils
             return parts.PerformanceSequences.PerformanceSequences;
         }
 
-        public static List<int> Numbers (Vehicle vehicle)
+        public static List<int> Numbers (this Vehicle vehicle)
         {
             var result = new List<int> ();
             foreach (var sequence in vehicle.Parts.SequenceList.Sequences)
@@ -57,7 +57,7 @@ namespace KRPC.KSA.Utils
             return index < performances.Length ? performances[index] : default;
         }
 
-        public static float TotalDeltaV (Vehicle vehicle)
+        public static float TotalDeltaV (this Vehicle vehicle)
         {
             // Called only to refresh the sequences before reading the total.
             Performances (vehicle);

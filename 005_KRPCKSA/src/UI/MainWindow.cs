@@ -440,7 +440,7 @@ namespace KRPC.KSA.UI
             if (changed)
                 config.Save ();
 
-            // Not part of changed, so toggling it does not save the configuration file.
+            // Not part of changed: Addon.OnBeforeGui saves the visibility change on the next GUI pass.
             DrawCheckboxRow ("Show info", "show_info", addon.InfoWindow.IsShown, addon.InfoWindow.SetShown);
         }
 
@@ -517,6 +517,47 @@ namespace KRPC.KSA.UI
 
             if (changed)
                 set (uint.Parse (text, NumberStyles.None, CultureInfo.InvariantCulture));
+            return changed;
+        }
+
+        /// <summary>
+        /// Draw a row with a list to choose from. Returns true when the choice changed.
+        /// </summary>
+        internal static bool DrawComboRow (string label, string id, string[] items, ref int selected)
+        {
+            ConsoleWidgets.BeginRow (label.AsSpan ());
+            bool changed = false;
+            if (ImGui.BeginCombo ("##" + id, selected >= 0 && selected < items.Length ? items [selected] : string.Empty)) {
+                for (int i = 0; i < items.Length; i++) {
+                    if (ImGui.Selectable (items [i], i == selected) && i != selected) {
+                        selected = i;
+                        changed = true;
+                    }
+                }
+                ImGui.EndCombo ();
+            }
+            ConsoleWidgets.EndRow ();
+            return changed;
+        }
+
+        /// <summary>
+        /// Draw a row with a text box, its text in the danger colour when <paramref name="invalid"/>,
+        /// taking only decimal characters when <paramref name="charsDecimal"/>. Returns true when
+        /// the text changed.
+        /// </summary>
+        internal static bool DrawTextRow (string label, string id, ref string text, bool invalid, bool charsDecimal)
+        {
+            ConsoleWidgets.BeginRow (label.AsSpan ());
+            if (invalid)
+                ImGui.PushStyleColor (ImGuiCol.Text, ConsoleStyle.Danger);
+            var input = new ImInputString (256, text);
+            bool changed = ImGui.InputText ("##" + id, input,
+                charsDecimal ? ImGuiInputTextFlags.CharsDecimal : ImGuiInputTextFlags.None, null, nint.Zero);
+            if (invalid)
+                ImGui.PopStyleColor ();
+            ConsoleWidgets.EndRow ();
+            if (changed)
+                text = input.ToString ();
             return changed;
         }
 
