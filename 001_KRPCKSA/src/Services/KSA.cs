@@ -361,15 +361,17 @@ namespace KRPC.KSA.Services
                 throw new InvalidOperationException("Screenshots are not available in the vehicle editor");
 
             var folder = (string)screenshotsFolder.GetValue(null)!;
-            // Files stamped from one second before the request onward count as the new screenshot.
+            // Files stamped from one second before the request onward, and not already there before
+            // it, count as the new screenshot.
             var start = DateTime.Now.AddSeconds(-1);
+            var existing = Directory.Exists(folder) ? Directory.GetFiles(folder, "ksa_*.png") : [];
             capture.Request(scale, ui ? "ui" : string.Empty);
 
             var timer = Stopwatch.StartNew();
-            return WaitForScreenshot(capture, folder, start, timer);
+            return WaitForScreenshot(capture, folder, start, existing, timer);
         }
 
-        static string WaitForScreenshot(ScreenshotCapture capture, string folder, DateTime start, Stopwatch timer)
+        static string WaitForScreenshot(ScreenshotCapture capture, string folder, DateTime start, string[] existing, Stopwatch timer)
         {
             // The folder is scanned only after the capture has finished and the folder exists.
             if (!capture.IsActive && Directory.Exists(folder))
@@ -380,7 +382,7 @@ namespace KRPC.KSA.Services
                 {
                     // The completeness check keeps a file that is still being written from being
                     // returned.
-                    if (File.GetLastWriteTime(path) >= start && IsCompletePng(path))
+                    if (File.GetLastWriteTime(path) >= start && !existing.Contains(path) && IsCompletePng(path))
                         return path;
                 }
             }
@@ -388,7 +390,7 @@ namespace KRPC.KSA.Services
             // Polling continues on later updates and gives up after 60 seconds.
             if (timer.Elapsed.TotalSeconds > 60)
                 throw new InvalidOperationException("The screenshot was not saved");
-            throw new YieldException<Func<string>>(() => WaitForScreenshot(capture, folder, start, timer));
+            throw new YieldException<Func<string>>(() => WaitForScreenshot(capture, folder, start, existing, timer));
         }
 
         static bool IsCompletePng(string path)

@@ -142,7 +142,10 @@ namespace KSA
 
         public IEnumerable<IVASeat> Seats => Parts.SelectMany (part => PartModules.Own<IVASeat> (part));
 
-        public int CountKittens () => Seats.Count (seat => seat.AssignedKittenHash != KeyHash.Zero);
+        /// <summary>
+        /// The seated kittens; a kitten on EVA is the crew of its suit.
+        /// </summary>
+        public int CountKittens () => Seats.Count (seat => seat.AssignedKittenHash != KeyHash.Zero) + (Lead.Part.Tree.OwningVehicle is KittenEva ? 1 : 0);
 
         public IEnumerable<ZoneLink> Links => links;
 

@@ -170,7 +170,7 @@ namespace KSA
             doubleQuat frame = doubleQuat.Identity;
             var position = vehicle.GetPositionCci ();
             if (AttitudeFrame == VehicleReferenceFrame.Surface)
-                frame = VehicleReferenceFrameEx.GetEnu2Cci (position) ?? doubleQuat.Identity;
+                frame = VehicleReferenceFrameEx.GetEnuBody2Cci (position) ?? doubleQuat.Identity;
             else if (AttitudeFrame == VehicleReferenceFrame.Orbital)
                 frame = VehicleReferenceFrameEx.GetVlf2Cci (position, vehicle.GetVelocityCci ()) ?? doubleQuat.Identity;
             var target = CustomAttitudeTarget;

@@ -168,7 +168,7 @@ namespace KSA
     {
         /// <summary>
         /// Adds the forecast of each habitat zone of a tree, from given mole states; the kittens
-        /// are those seated, or those planned for a leg when the plan is a <see cref="MissionLeg"/>.
+        /// are those seated (or the one in an EVA suit), or those planned for a leg when the plan is a <see cref="MissionLeg"/>.
         /// </summary>
         public static void ComputeZoneForecasts (PartTree tree, ReadOnlySpan<MoleState> states, object crewPlan,
             bool sealedCabin, OutsideAir outsideAir, List<LifeSupportForecast> forecasts)
@@ -212,7 +212,7 @@ namespace KSA
         }
 
         /// <summary>
-        /// The kittens of each zone use its supplies for dt seconds; a kitten whose zone has run
+        /// The kittens of each zone (a kitten on EVA, of its suit) use its supplies for dt seconds; a kitten whose zone has run
         /// out of a supply starts to go without it, and stops when it is back.
         /// </summary>
         internal static void Step (Vehicle vehicle, double dt)
@@ -223,7 +223,7 @@ namespace KSA
             bool breathes = vehicle.GetOutsideAir () == OutsideAir.Breathable;
             foreach (var zone in vehicle.Parts.EnsureHabitatZones ()) {
                 var kittens = zone.Seats.Select (seat => Universe.KittenRoster.Find (seat.AssignedKittenHash))
-                    .Where (kitten => kitten != null && !kitten.Kia).ToArray ();
+                    .Append (vehicle is KittenEva ? Universe.KittenRoster.Find (vehicle.Id) : null).Where (kitten => kitten != null && !kitten.Kia).ToArray ();
                 if (kittens.Length == 0)
                     continue;
                 var moles = zone.Parts.SelectMany (part => PartModules.Own<Mole> (part)).ToArray ();

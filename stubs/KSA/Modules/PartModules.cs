@@ -309,7 +309,7 @@ namespace KSA
             var second = HabitatZone.Of (parts, b);
             if (first == null || second == null)
                 return ZoneMatch.None;
-            return first == second ? ZoneMatch.Same : ZoneMatch.Disjoint;
+            return first.Number == second.Number ? ZoneMatch.Same : ZoneMatch.Disjoint;
         }
 
         /// <summary>

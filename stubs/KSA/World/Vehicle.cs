@@ -52,16 +52,16 @@ namespace KSA
     public static class VehicleReferenceFrameEx
     {
         /// <summary>
-        /// The velocity-local frame (x prograde, z towards the orbit normal, y completing it) to
-        /// CCI rotation; null when position and velocity are parallel or zero.
+        /// The velocity-local frame (x prograde, y towards the orbit normal, z radially out, which
+        /// completes it) to CCI rotation; null when position and velocity are parallel or zero.
         /// </summary>
         public static doubleQuat? GetVlf2Cci (double3 positionCci, double3 velocityCci)
         {
             var x = velocityCci.NormalizeOrZero ();
-            var z = double3.Cross (positionCci, velocityCci).NormalizeOrZero ();
-            if (x == double3.Zero || z == double3.Zero)
+            var y = double3.Cross (positionCci, velocityCci).NormalizeOrZero ();
+            if (x == double3.Zero || y == double3.Zero)
                 return null;
-            return FromAxes (x, double3.Cross (z, x), z);
+            return FromAxes (x, y, double3.Cross (x, y));
         }
 
         /// <summary>
@@ -77,7 +77,13 @@ namespace KSA
             return FromAxes (east, double3.Cross (up, east), up);
         }
 
-        public static doubleQuat? GetEnuBody2Cci (double3 positionCci) => GetEnu2Cci (positionCci);
+        /// <summary>
+        /// The east-north-up frame in body-style axes (x east, y south, z down), in which a
+        /// positive pitch raises the nose above the horizon and a positive yaw turns it from east
+        /// towards south, to CCI rotation; null where GetEnu2Cci is.
+        /// </summary>
+        public static doubleQuat? GetEnuBody2Cci (double3 positionCci) =>
+            GetEnu2Cci (positionCci) is { } enu2Cci ? doubleQuat.Concatenate (doubleQuat.CreateFromAxisAngle (double3.UnitX, Math.PI), enu2Cci) : null;
 
         /// <summary>
         /// The rotation whose columns are the given orthonormal axes.
@@ -533,6 +539,7 @@ namespace KSA
         /// </summary>
         internal void Solve (double dt)
         {
+            UpdateControl ();
             if (dt <= 0)
                 return;
             if (stabilization)
@@ -594,6 +601,37 @@ namespace KSA
                 }
             }
             ChangeSphereOfInfluence (position, velocity, now);
+        }
+
+        /// <summary>
+        /// Works out who controls the vehicle (a kitten on EVA controls itself): parts with seats
+        /// or avionics are its control modules; a fit kitten in a seat controls it, else the
+        /// avionics do, while their power consumer is on.
+        /// </summary>
+        void UpdateControl ()
+        {
+            if (this is KittenEva)
+                return;
+            var avionics = Parts.Modules.Get<Avionics> ().ToArray ();
+            var now = Universe.GetElapsedTime ();
+            var crew = Crew.Where (seat => seat.AssignedKittenHash != KeyHash.Zero)
+                .Select (seat => Universe.KittenRoster.Find (seat.AssignedKittenHash)).Where (kitten => kitten != null).ToArray ();
+            var status = avionics.SelectMany (module => PartModules.Own<PowerConsumer> (module.Part))
+                .Select (consumer => consumer.ComputeStatus (Parts)).ToArray ();
+            if (avionics.Length == 0 && Crew.Length == 0)
+                _control = VehicleControl.NoControlModule;
+            else if (crew.Any (kitten => !kitten.Kia && !kitten.Condition.IsIncapacitated (now)))
+                _control = VehicleControl.Controllable;
+            else if (avionics.Length == 0)
+                _control = crew.Length > 0 ? VehicleControl.IncapacitatedCrew : VehicleControl.NoCrew;
+            else if (status.Length == 0 || status.Any (x => x is PowerStatus.On or PowerStatus.Low))
+                _control = VehicleControl.Controllable;
+            else
+                _control = status.Contains (PowerStatus.Failed) ? VehicleControl.ProbeCoreFailed
+                    : status.Contains (PowerStatus.Rebooting) ? VehicleControl.ProbeCoreReboot
+                    : status.Contains (PowerStatus.Standby) ? VehicleControl.ProbeCoreStormStandby
+                    : status.Contains (PowerStatus.Off) ? VehicleControl.ProbeCoreOff
+                    : VehicleControl.ProbeCorePower;
         }
 
         void ChangeSphereOfInfluence (double3 position, double3 velocity, UniverseTime now)
