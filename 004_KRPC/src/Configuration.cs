@@ -288,8 +288,7 @@ namespace KRPC
             /// </summary>
             string Setting (string name, string defaultValue)
             {
-                string value;
-                return Settings.TryGetValue (SettingsPrefix (Protocol) + name, out value) ? value : defaultValue;
+                return DictionaryExtensions.GetValueOrDefault (Settings, SettingsPrefix (Protocol) + name, defaultValue);
             }
 
             IPAddress Address ()

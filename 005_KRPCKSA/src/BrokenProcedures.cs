@@ -21,6 +21,18 @@ namespace KRPC.KSA
             .ToDictionary (x => x.Value);
 
         /// <summary>
+        /// The types of the assembly that load; a type of a game member that is gone does not.
+        /// </summary>
+        static IEnumerable<Type> Types (Assembly assembly)
+        {
+            try {
+                return assembly.GetTypes ();
+            } catch (ReflectionTypeLoadException e) {
+                return e.Types.Where (x => x != null);
+            }
+        }
+
+        /// <summary>
         /// The broken RPCs, named Service.Class.Member or Service.Member after their C# members,
         /// each with the reason: the first member its code uses that cannot be resolved.
         /// </summary>
@@ -29,7 +41,7 @@ namespace KRPC.KSA
             var broken = new SortedDictionary<string, string> (StringComparer.Ordinal);
             var assemblies = AppDomain.CurrentDomain.GetAssemblies ()
                 .Where (x => x.GetName ().Name == "KRPC.KSA" || x.GetName ().Name.StartsWith ("KRPC.KSA.", StringComparison.Ordinal));
-            foreach (var type in assemblies.SelectMany (x => x.GetTypes ())) {
+            foreach (var type in assemblies.SelectMany (Types)) {
                 var service = type.GetCustomAttribute<KRPCServiceAttribute> ();
                 var cls = type.GetCustomAttribute<KRPCClassAttribute> ();
                 string prefix;

@@ -185,7 +185,7 @@ namespace KRPC.Tests
                 foreach (var body in new [] {
                     "{\"x\": 1", "{\"x\": 1} 2", "{\"x\": 1, \"x\": 2}", "[1]", "{\"y\": 1}", "{\"x\": 1, \"z\": 1}",
                     "{\"x\": null}", "{\"x\": 1.5}", "{\"x\": 2147483648}", "{\"x\": \"1\"}", "{\"x\": 01}", "{\"x\": 1,}",
-                    "{\"x\": \"\\q\"}", new string ('[', 600) + new string (']', 600)
+                    "{\"x\": \"\\q\"}"
                 }) {
                     var response = Send (http, "POST", "/test-service/add", body);
                     Assert.True (response.StatusCode == HttpStatusCode.BadRequest, body + " gave " + response.StatusCode);

@@ -177,17 +177,22 @@ namespace KRPC.Tests
         }
 
         /// <summary>
-        /// The vehicle of a new game has no mission: no mission and no mission supplies, and every
-        /// kitten of the zone is planned on each leg.
+        /// The vehicle of a new game has a mission: its legs add up to its total, its supplies end
+        /// with the time left of it, and every kitten of the zone is planned on each leg.
         /// </summary>
         [Fact]
-        public void VehicleWithoutAMissionHasNoMissionSupplies ()
+        public void VehicleMissionAgreesWithItsSupplies ()
         {
             using var s = new Session ();
             var v = Rpc.Obj (s, "get_ActiveVehicle");
-            Assert.Equal (0ul, Rpc.Obj (s, "Vehicle_get_Mission", Rpc.O (v)));
+            var m = Rpc.O (Rpc.Obj (s, "Vehicle_get_Mission", Rpc.O (v)));
+            Assert.True (Rpc.Bool (s, "Mission_get_Feasible", m));
+            Assert.Equal (Rpc.Float (s, "Mission_get_Stay", m), Rpc.Float (s, "Mission_get_StayTime", m));
+            Assert.Equal (Rpc.Float (s, "Mission_get_TotalTime", m), Rpc.Float (s, "Mission_get_OutTime", m) + Rpc.Float (s, "Mission_get_StayTime", m)
+                + Rpc.Float (s, "Mission_get_ReturnWait", m) + Rpc.Float (s, "Mission_get_BackTime", m), 0);
             var zone = Rpc.Objs (s, "Vehicle_get_HabitatZones", Rpc.O (v)).Single ();
-            Assert.Equal (0ul, Rpc.Obj (s, "HabitatZone_get_MissionSupplies", Rpc.O (zone)));
+            var supplies = Rpc.O (Rpc.Obj (s, "HabitatZone_get_MissionSupplies", Rpc.O (zone)));
+            Assert.Equal (Rpc.Double (s, "get_UT") + Rpc.Float (s, "Mission_get_TimeLeft", m), Rpc.Float (s, "MissionSupplies_get_End", supplies), 0);
             for (int leg = 0; leg < 3; leg++)
                 Assert.Equal (2, Rpc.Int (s, "HabitatZone_PlannedKittens", Rpc.O (zone), Rpc.I (leg)));
         }

@@ -83,12 +83,12 @@ namespace KRPC.Server
     {
         /// <summary>
         /// The decision is shared with the server's own event, so a decision made on either is
-        /// seen by both. With none given, a new undecided one is made.
+        /// seen by both.
         /// </summary>
-        public ClientRequestingConnectionEventArgs (IClient client, ConnectionDecision request = null)
+        public ClientRequestingConnectionEventArgs (IClient client, ConnectionDecision request)
         {
             Client = client;
-            Request = request ?? new ConnectionDecision ();
+            Request = request;
         }
 
         public IClient Client { get; private set; }

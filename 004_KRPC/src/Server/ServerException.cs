@@ -28,9 +28,5 @@ namespace KRPC.Server
         public ClientDisconnectedException () : base ("The client has disconnected")
         {
         }
-
-        public ClientDisconnectedException (string message) : base (message)
-        {
-        }
     }
 }

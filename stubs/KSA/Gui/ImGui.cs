@@ -8,20 +8,20 @@ using Brutal.Numerics;
 
 namespace Brutal.ImGuiApi
 {
-    public enum ImGuiCond { None = 0, Always = 1, Once = 2, FirstUseEver = 4, Appearing = 8 }
+    public enum ImGuiCond { Always = 1, Appearing = 8 }
 
     [Flags]
     public enum ImGuiWindowFlags { None = 0, NoCollapse = 1 << 5, AlwaysAutoResize = 1 << 6, NoSavedSettings = 1 << 8 }
 
     [Flags]
-    public enum ImGuiChildFlags { None = 0, Borders = 1 }
+    public enum ImGuiChildFlags { Borders = 1 }
 
     [Flags]
     public enum ImGuiInputTextFlags { None = 0, CharsDecimal = 1 }
 
-    public enum ImGuiMouseButton { Left = 0, Right = 1, Middle = 2 }
+    public enum ImGuiMouseButton { Left = 0 }
 
-    public enum ImGuiCol { Text = 0, FrameBg = 7, Button = 21 }
+    public enum ImGuiCol { Text = 0, Button = 21 }
 
     public delegate int ImGuiInputTextCallback (IntPtr data);
 
@@ -38,7 +38,6 @@ namespace Brutal.ImGuiApi
         }
 
         public static implicit operator ImString (string text) => new (text);
-        public static implicit operator ImString (ReadOnlySpan<char> text) => new (text.ToString ());
         public override string ToString () => text ?? string.Empty;
     }
 

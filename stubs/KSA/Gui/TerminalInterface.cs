@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 namespace Brutal.ImGuiApi.Abstractions
 {
-    public enum TerminalInterfaceOutputType { Info, Warning, Error }
+    public enum TerminalInterfaceOutputType { Info, Error }
 
     public sealed class TerminalInterface
     {
@@ -21,18 +21,6 @@ namespace Brutal.ImGuiApi.Abstractions
         readonly IDictionary CommandLibrary = new Dictionary<object, Dictionary<string, Func<TerminalInterface, string[], bool>>> ();
 
         public event Action<string, TerminalInterfaceOutputType> OnOutput;
-
-        public void AddCommand (string name, Func<TerminalInterface, string[], bool> run)
-        {
-            StaticCommandLibrary[name] = run;
-        }
-
-        public void AddCommand (object owner, string name, Func<TerminalInterface, string[], bool> run)
-        {
-            if (!CommandLibrary.Contains (owner))
-                CommandLibrary[owner] = new Dictionary<string, Func<TerminalInterface, string[], bool>> ();
-            ((IDictionary)CommandLibrary[owner])[name] = run;
-        }
 
         public void Print (string text, TerminalInterfaceOutputType type = TerminalInterfaceOutputType.Info)
         {

@@ -129,6 +129,18 @@ namespace KSA
             ElectricalCircuits.Step (tree, dt);
             foreach (var avionics in tree.Modules.Get<Avionics> ())
                 avionics.Step (dt);
+            // The kittens aboard, in their seats' parts or on EVA, take the dose rate there and
+            // travel at the vehicle's speed (none over the ground while landed).
+            var now = Universe.GetElapsedTime ();
+            double speed = vehicle.landedCcf.HasValue ? vehicle.GetSurfaceSpeed () : vehicle.GetVelocityCci ().Length ();
+            var aboard = tree.Modules.Get<IVASeat> ().ToArray ().Select (seat => (Entry: Universe.KittenRoster.Find (seat.AssignedKittenHash), seat.Part));
+            if (vehicle is KittenEva)
+                aboard = aboard.Append ((Universe.KittenRoster.Find (vehicle.Id), tree.Root));
+            foreach (var (entry, part) in aboard.Where (x => x.Entry != null && !x.Entry.Kia)) {
+                entry.SetDoseRate (Universe.Rules.Radiation ? RadiationShield.DoseRateIn (part) : 0, now);
+                entry.TravelledMeters = new DistanceValue (entry.TravelledMeters.InMeters () + speed * dt);
+                entry.FastestSpeed = new DistanceValue (Math.Max (entry.FastestSpeed.InMeters (), speed));
+            }
             LifeSupport.Step (vehicle, dt);
         }
     }
@@ -182,6 +194,8 @@ namespace KSA
         EVADoorList evaDoors;
         ElectricalCircuits electricalCircuits;
         SequencePerformances performanceSequences;
+        HabitatZone [] habitatZones;
+        object [] habitatZonesKey;
 
         public SequenceList SequenceList => sequenceList ??= new SequenceList (this);
 
@@ -203,9 +217,17 @@ namespace KSA
         public MissionPlan Mission { get; set; }
 
         /// <summary>
-        /// The habitat zones as the parts and hatches are now.
+        /// The habitat zones as the parts and hatches are now: the same zones until the parts, how
+        /// they are joined, or the docking ports and their hatches change.
         /// </summary>
-        public ReadOnlySpan<HabitatZone> EnsureHabitatZones () => HabitatZone.Build (this);
+        public ReadOnlySpan<HabitatZone> EnsureHabitatZones ()
+        {
+            var key = Parts.ToArray ().SelectMany (part => PartModules.Own<DockingPort> (part)
+                .SelectMany (port => new object [] { port.Partner, port.IsHatchOpen }).Prepend (part.TreeParent).Prepend (part)).ToArray ();
+            if (habitatZonesKey == null || !key.SequenceEqual (habitatZonesKey))
+                (habitatZones, habitatZonesKey) = (HabitatZone.Build (this), key);
+            return habitatZones;
+        }
 
         /// <summary>
         /// Loads the tanks with what is assigned to them: full.

@@ -1,6 +1,7 @@
 // Stands in for the part-module half of the game's saved games: the contents of containers,
 // seated kittens, battery charge, engines and thrusters switched on, tank settings, fired
-// decouplers and sequences, parachutes, animations, avionics doses, power switches and scoops.
+// decouplers and sequences, parachutes, animations, avionics doses, power switches, scoops and
+// the vehicle's mission.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -45,6 +46,16 @@ namespace KSA
                     c.StandbyInStorms = bool.Parse (f [1]);
                 });
                 yield return Field<MagneticScoop> ("scoop", s => s.IsOn.ToString (), (s, x) => s.IsOn = bool.Parse (x));
+                yield return ("mission", tree => tree.Mission is not { } m ? new string [0] : new [] { m.Destination.ToString (), m.BodyId ?? "",
+                    m.Arrival.ToString (), m.Trip.ToString (), Text (m.Stay.Seconds ()), m.Custom.ToString (), Text (m.CustomLength.Seconds ()),
+                    Text (m.ArrivedAt?.Seconds () ?? double.NaN), Text (m.LeftAt?.Seconds () ?? double.NaN) }, (tree, x) => {
+                        if (x.Length == 9)
+                            tree.Mission = new MissionPlan (Enum.Parse<MissionDestination> (x [0]), x [1].Length == 0 ? null : x [1], Enum.Parse<MissionArrival> (x [2]),
+                                Enum.Parse<MissionTrip> (x [3]), new UniverseTime (Number (x [4])), bool.Parse (x [5]), new UniverseTime (Number (x [6]))) {
+                                ArrivedAt = double.IsNaN (Number (x [7])) ? null : new UniverseTime (Number (x [7])),
+                                LeftAt = double.IsNaN (Number (x [8])) ? null : new UniverseTime (Number (x [8]))
+                            };
+                    });
                 yield return ("sequence", tree => tree.Parts.ToArray ().Select (p => p.PrimarySequenceModule?.Activated.ToString () ?? "").ToArray (),
                     (tree, values) => {
                         var parts = tree.Parts.ToArray ();

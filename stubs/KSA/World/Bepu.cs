@@ -41,8 +41,6 @@ namespace BepuUtilities.Memory
             return block;
         }
 
-        public int TakenCount => taken.Count;
-
         public void Clear () => taken.Clear ();
     }
 }

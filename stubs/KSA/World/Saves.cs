@@ -104,7 +104,7 @@ namespace KSA
             yield return $"rules|{Universe.Rules.LifeSupport}|{Universe.Rules.Radiation}";
             foreach (var k in Universe.KittenRoster.Kittens)
                 yield return $"kitten|{k.Name}|{k.Kia}|{k.CauseOfDeath}|{k.Retired}|{k.MissionCount}|{Num (k.TotalMissionTime)}|" +
-                    $"{k.AssignedToVehicle}|{Num (k.CurrentMissionStartTime.Seconds ())}";
+                    $"{k.AssignedToVehicle}|{Num (k.CurrentMissionStartTime.Seconds ())}|{Num (k.TravelledMeters.InMeters ())}|{Num (k.FastestSpeed.InMeters ())}";
             foreach (var v in Universe.CurrentSystem.All.OfType<Vehicle> ()) {
                 var layout = string.Join (";", v.Parts.Layout.Select (x => $"{x.Template}:{x.Parent}"));
                 string modules = "";
@@ -138,7 +138,8 @@ namespace KSA
                     roster.Kittens.Add (new KittenRosterEntryData (f[1]) {
                         Kia = bool.Parse (f[2]), CauseOfDeath = Enum.Parse<DeathCause> (f[3]), Retired = bool.Parse (f[4]),
                         MissionCount = int.Parse (f[5], invariant), TotalMissionTime = double.Parse (f[6], invariant),
-                        AssignedToVehicle = bool.Parse (f[7]), CurrentMissionStartTime = new UniverseTime (double.Parse (f[8], invariant))
+                        AssignedToVehicle = bool.Parse (f[7]), CurrentMissionStartTime = new UniverseTime (double.Parse (f[8], invariant)),
+                        TravelledMeters = new DistanceValue (double.Parse (f[9], invariant)), FastestSpeed = new DistanceValue (double.Parse (f[10], invariant))
                     });
                     break;
                 case "vehicle":

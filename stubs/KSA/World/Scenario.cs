@@ -64,7 +64,8 @@ namespace KSA
 
         /// <summary>
         /// A new game: the system, the roster, and the vehicle "Kitty I" in a 200 km circular
-        /// orbit of the home body, crewed, controlled and followed by the camera.
+        /// orbit of the home body, crewed, on a three-day mission in low orbit and back, controlled
+        /// and followed by the camera.
         /// </summary>
         internal static void Build ()
         {
@@ -76,6 +77,7 @@ namespace KSA
             var orbit = Orbit.Create (earth, new OrbitData (UniverseTime.Zero, earth.Mass, earth.MeanRadius + 200000, 0, 28.5 * Degree, 0, 0),
                 Color.White.AsByte4);
             var vehicle = new Vehicle ("Kitty I", PartTree.Build (KittyLayout), orbit);
+            vehicle.Parts.Mission = new MissionPlan (MissionDestination.LowOrbit, null, MissionArrival.Orbit, MissionTrip.Return, new UniverseTime (3 * 86400));
             system.Add (vehicle);
             Universe.CurrentSystem = system;
             Universe.KittenRoster = roster;

@@ -71,14 +71,6 @@ namespace KRPC.Server.ProtocolBuffers
             };
         }
 
-        public static Schema.KRPC.StreamUpdate ToProtobufMessage (this StreamUpdate streamUpdate)
-        {
-            var result = new Schema.KRPC.StreamUpdate ();
-            foreach (var streamResult in streamUpdate.Results)
-                result.Results.Add (streamResult.ToProtobufMessage ());
-            return result;
-        }
-
         static Schema.KRPC.Error ToProtobufMessage (this Error error)
         {
             return new Schema.KRPC.Error {

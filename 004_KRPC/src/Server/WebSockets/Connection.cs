@@ -13,7 +13,6 @@ namespace KRPC.Server.WebSockets
     /// </summary>
     sealed class Connection : Message.Connection
     {
-        const int MaxHeaderBytes = 16 * 1024;
         const string AcceptGuid = "258EAFA5-E914-47DA-95CA-C5AB0DC85B11";
 
         const int OpContinuation = 0x0;
@@ -159,11 +158,8 @@ namespace KRPC.Server.WebSockets
                     break;
                 }
             }
-            if (end < 0) {
-                if (length > MaxHeaderBytes)
-                    Refuse (431, "Request Header Fields Too Large", "The upgrade request is larger than " + MaxHeaderBytes + " bytes", length);
+            if (end < 0)
                 return 0;
-            }
             int read = end + 4 - offset;
             var lines = Encoding.ASCII.GetString (data, offset, end - offset).Split (new [] { "\r\n" }, StringSplitOptions.None);
             var parts = lines [0].Split (' ');

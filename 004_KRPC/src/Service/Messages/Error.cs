@@ -5,10 +5,6 @@ namespace KRPC.Service.Messages
     /// </summary>
     public sealed class Error
     {
-        public Error ()
-        {
-        }
-
         public Error (string description, string stackTrace)
         {
             Description = description;

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using KRPC.Service.Attributes;
+using KRPC.Utils;
 
 namespace KRPC.Service.Scanner
 {
@@ -76,12 +77,7 @@ namespace KRPC.Service.Scanner
         /// </summary>
         static ServiceSignature Service (string name)
         {
-            ServiceSignature service;
-            if (!services.TryGetValue (name, out service)) {
-                service = new ServiceSignature (name);
-                services [name] = service;
-            }
-            return service;
+            return DictionaryExtensions.GetOrAdd (services, name, x => new ServiceSignature (x));
         }
 
         static void Register (Type type, List<Type> serviceTypes)
