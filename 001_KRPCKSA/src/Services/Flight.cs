@@ -518,7 +518,7 @@ namespace KRPC.KSA.Services {
                 // Only the first flight plan patch is examined; impact on a later patch reports
                 // NaN.
                 var patch = InternalVehicle.FlightPlan.Patches[0];
-                if (patch.EndTransition != PatchTransition.AscentToSurface)
+                if (patch.EndTransition != PatchTransition.Impact)
                     return Single.NaN;
 
                 return (float)((patch.EndTime - Universe.GetElapsedTime ()).Seconds ());

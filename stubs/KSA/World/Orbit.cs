@@ -265,8 +265,7 @@ namespace KSA
         Encounter,
         Escape,
         Impact,
-        Burn,
-        AscentToSurface
+        Burn
     }
 
     /// <summary>
