@@ -177,6 +177,14 @@ namespace KRPC.Tests
             foreach (var air in new [] { "StaticPressure", "AtmosphereDensity", "StaticAirTemperature", "SpeedOfSound", "Mach", "DynamicPressure" })
                 Assert.True (Float (s, "Flight_get_" + air, flight) == 0, air);
             Assert.True (float.IsNaN (Float (s, "Flight_get_TimeToImpact", flight)));
+            // Falling from the apoapsis of an orbit that meets the surface, it impacts at the
+            // patch's end.
+            var ut = UT (s);
+            s.Call ("KSA", "Debug_static_SetOrbit", Value.Object (vehicle), Value.Object (earth), Value.Double (6.4e6),
+                Value.Double (0.02), Value.Double (0), Value.Double (0), Value.Double (0), Value.Double (Math.PI), Value.Double (ut));
+            var fall = Get (s, "Vehicle_get_Orbit", vehicle);
+            Assert.Equal (3, Encode.ToSInt32 (Read (s, "Orbit_get_EndTransition", fall)));
+            Assert.Equal (Double (s, "Orbit_get_EndUT", fall) - ut, Float (s, "Flight_get_TimeToImpact", flight), 1e-2);
 
             var longitude = Double (s, "Flight_get_Longitude", flight);
             s.Game.Command ("speed 1");
