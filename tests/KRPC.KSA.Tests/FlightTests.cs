@@ -361,6 +361,13 @@ namespace KRPC.Tests
             var position = Vector (s, "Burn_Position", burn, frame);
             var expected = Vector (s, "Orbit_PositionAt", orbit, Value.Double (ut), frame);
             Assert.True (Length (position.Zip (expected, (a, b) => a - b).ToArray ()) < 1);
+            // The burn's orbit is the one it makes, higher than the vehicle's; a later burn makes
+            // its own.
+            var after = Double (s, "Orbit_get_Apoapsis", Get (s, "Burn_get_Orbit", burn));
+            Assert.True (after > Double (s, "Orbit_get_Apoapsis", orbit) + 1000);
+            var second = Get (s, "Vehicle_AddBurn", vehicle, Value.Double (ut + 1200), Value.Float (100), Value.Float (0), Value.Float (0));
+            Assert.True (Double (s, "Orbit_get_Apoapsis", Get (s, "Burn_get_Orbit", second)) > after + 1000);
+            s.Call ("KSA", "Burn_Remove", Value.Object (second));
             // Prograde along the velocity at the burn, normal along the orbit's normal, radial
             // outwards.
             s.Call ("KSA", "Burn_set_Radial", Value.Object (burn), Value.Float (20));

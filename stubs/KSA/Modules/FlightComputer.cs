@@ -275,6 +275,7 @@ namespace KSA
             this.time = time;
             this.deltaVVlf = deltaVVlf;
             PlannedPatch = patch;
+            FlightPlan = new FlightPlan (vehicle, this);
         }
 
         /// <summary>
@@ -283,7 +284,10 @@ namespace KSA
         public static Burn Create (StateVectors point, double time, double3 deltaVVlf, PatchedConic patch, Vehicle vehicle) =>
             new (vehicle, point.StateTime.IsValid () ? point.StateTime : new UniverseTime (time), deltaVVlf, patch);
 
-        public FlightPlan FlightPlan => vehicle.FlightPlan;
+        /// <summary>
+        /// The burn's predicted trajectory: the vehicle's plan from the patch after the burn on.
+        /// </summary>
+        public FlightPlan FlightPlan { get; }
 
         public UniverseTime Time
         {
@@ -409,17 +413,19 @@ namespace KSA
 
     /// <summary>
     /// The predicted trajectory of a vehicle: its orbit's patches, cut at each planned burn and
-    /// continued from the orbit after it.
+    /// continued from the orbit after it; or, for a burn, those patches from the burn on.
     /// </summary>
     public class FlightPlan
     {
         readonly Vehicle vehicle;
+        readonly Burn burn;
         List<PatchedConic> patches;
         Orbit builtFrom;
 
-        internal FlightPlan (Vehicle vehicle)
+        internal FlightPlan (Vehicle vehicle, Burn burn = null)
         {
             this.vehicle = vehicle;
+            this.burn = burn;
         }
 
         internal void Invalidate () => patches = null;
@@ -427,6 +433,9 @@ namespace KSA
         public List<PatchedConic> Patches
         {
             get {
+                if (burn != null)
+                    return burn.Patch == null ? new List<PatchedConic> () :
+                        vehicle.FlightPlan.Patches.SkipWhile (patch => patch.StartTime < burn.Time).ToList ();
                 Refresh ();
                 return patches;
             }
