@@ -192,7 +192,12 @@ namespace KRPC.Tests
                 + Rpc.Float (s, "Mission_get_ReturnWait", m) + Rpc.Float (s, "Mission_get_BackTime", m), 0);
             var zone = Rpc.Objs (s, "Vehicle_get_HabitatZones", Rpc.O (v)).Single ();
             var supplies = Rpc.O (Rpc.Obj (s, "HabitatZone_get_MissionSupplies", Rpc.O (zone)));
-            Assert.Equal (Rpc.Double (s, "get_UT") + Rpc.Float (s, "Mission_get_TimeLeft", m), Rpc.Float (s, "MissionSupplies_get_End", supplies), 0);
+            Assert.Equal (Rpc.Float (s, "Mission_get_TimeLeft", m), Rpc.Float (s, "MissionSupplies_get_End", supplies), 0);
+            // The air lasts as the zone's forecast says, less as time passes.
+            var air = Rpc.Float (s, "MissionSupplies_TimeLeft", supplies, Rpc.I (0));
+            Assert.Equal (Rpc.Float (s, "LifeSupport_get_AirTime", Rpc.O (Rpc.Obj (s, "HabitatZone_get_LifeSupport", Rpc.O (zone)))), air, 0);
+            s.Run (30);
+            Assert.True (Rpc.Float (s, "MissionSupplies_TimeLeft", supplies, Rpc.I (0)) < air);
             for (int leg = 0; leg < 3; leg++)
                 Assert.Equal (2, Rpc.Int (s, "HabitatZone_PlannedKittens", Rpc.O (zone), Rpc.I (leg)));
         }

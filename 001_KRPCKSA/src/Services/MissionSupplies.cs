@@ -71,6 +71,9 @@ public class MissionSupplies : Equatable<MissionSupplies>, IGameObjectState
     // Converts a universe time to seconds, with infinity when it never happens.
     private static float Seconds (UniverseTime time) => time.IsEndOfTime () ? float.PositiveInfinity : (float)time.Seconds ();
 
+    // The seconds from now until a universe time, with infinity when it never happens.
+    private static float SecondsFromNow (UniverseTime time) => time.IsEndOfTime () ? float.PositiveInfinity : Seconds (time - Universe.GetElapsedTime ());
+
     /// <summary>
     /// How the mission goes: whether it lasts, runs short or demands an abort.
     /// </summary>
@@ -100,10 +103,10 @@ public class MissionSupplies : Equatable<MissionSupplies>, IGameObjectState
         // A value outside the four supplies is rejected, not mapped to zero.
         return supply switch
         {
-            LifeSupportSupply.Air => Seconds (mission.AirEnds),
-            LifeSupportSupply.Scrubber => Seconds (mission.ScrubberEnds),
-            LifeSupportSupply.Water => Seconds (mission.WaterEnds),
-            LifeSupportSupply.Food => Seconds (mission.FoodEnds),
+            LifeSupportSupply.Air => SecondsFromNow (mission.AirEnds),
+            LifeSupportSupply.Scrubber => SecondsFromNow (mission.ScrubberEnds),
+            LifeSupportSupply.Water => SecondsFromNow (mission.WaterEnds),
+            LifeSupportSupply.Food => SecondsFromNow (mission.FoodEnds),
             _ => throw new ArgumentException ("Unknown supply"),
         };
     }
@@ -112,7 +115,7 @@ public class MissionSupplies : Equatable<MissionSupplies>, IGameObjectState
     /// T-minus, in seconds, of the mission end.
     /// </summary>
     [KRPCProperty]
-    public float End => Seconds (ZoneMission.End);
+    public float End => SecondsFromNow (ZoneMission.End);
 
     // Scratch buffers the game expects, reused across queries.
     private static readonly List<LifeSupportForecast> forecasts = new();
