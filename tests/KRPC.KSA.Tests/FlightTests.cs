@@ -186,7 +186,8 @@ namespace KRPC.Tests
 
         /// <summary>
         /// J16: above the atmosphere the vehicle feels no air; placed in the air by
-        /// SimulateAerodynamicForceAt, the force opposes the flow and grows with speed.
+        /// SimulateAerodynamicForceAt, the force opposes the flow, grows with speed, and has a lift
+        /// at an angle to the vehicle's axis but none along it.
         /// </summary>
         [Fact]
         public void AerodynamicForcesActOnlyInTheAir ()
@@ -202,14 +203,20 @@ namespace KRPC.Tests
             Assert.Equal (0f, Float (s, "Flight_get_Lift", flight));
 
             var radius = Double (s, "Body_get_Radius", earth);
-            double[] Force (double altitude, double speed) =>
+            double[] Force (double altitude, params double[] velocity) =>
                 Vector (s, "Flight_SimulateAerodynamicForceAt", flight, Value.Object (earth),
-                    Value.Vector (radius + altitude, 0, 0), Value.Vector (0, speed, 0), Value.Object (surface));
-            var slow = Force (30000, 500);
-            var fast = Force (30000, 1000);
+                    Value.Vector (radius + altitude, 0, 0), Value.Vector (velocity), Value.Object (surface));
+            var slow = Force (30000, 0, 500, 0);
+            var fast = Force (30000, 0, 1000, 0);
             Assert.True (slow [1] < 0 && fast [1] < 0, "The force does not oppose the flow");
             Assert.True (Length (fast) > 2 * Length (slow));
-            Assert.Equal (new double [3], Force (300000, 1000));
+            Assert.Equal (new double [3], Force (300000, 0, 1000, 0));
+            // Lift: none flying along the vehicle's axis, some at 45° to it.
+            var axis = Scale (Vector (s, "Vehicle_Direction", vehicle, Value.Object (surface)), 1000);
+            double Lift (double[] velocity) => Length (Cross (Force (30000, velocity), Unit (velocity)));
+            Assert.True (Lift (axis) < 1e-4 * Length (Force (30000, axis)));
+            var angled = axis.Zip (Scale (Unit (Cross (axis, new [] { 1.0, 1, 1 })), 1000), (a, b) => a + b).ToArray ();
+            Assert.True (Lift (angled) > 0.1 * Length (Force (30000, angled)));
             s.Fail ("KSA", "Flight_SimulateAerodynamicForceAt", Value.Object (flight), Value.Object (0),
                 Value.Vector (radius, 0, 0), Value.Vector (0, 1, 0), Value.Object (surface));
         }

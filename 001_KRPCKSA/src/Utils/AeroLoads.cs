@@ -50,12 +50,17 @@ namespace KRPC.KSA.Utils
 
         /// <summary>
         /// The aerodynamic force and torque on the vehicle in body axes, from its velocity relative
-        /// to the air in body axes. Only the drag model is applied, so the atmosphere, temperature
-        /// and speed of sound do not change the result.
+        /// to the air in body axes: from the flow over the vehicle's aerodynamic surface, or, where it
+        /// has none, from the drag model, which the atmosphere, temperature and speed of sound do not change.
         /// </summary>
         public static void Compute (Vehicle vehicle, PhysicalAtmosphere atmosphere, double density, double temperature,
             double speedOfSound, double3 velocityBody, double3 bodyRates, out double3 forceBody, out double3 torqueBody)
         {
+            var surfaceFlow = GetSurfaceFlow (vehicle);
+            if (surfaceFlow != null) {
+                surfaceFlow.Compute (atmosphere, density, temperature, speedOfSound, velocityBody, bodyRates, out forceBody, out torqueBody);
+                return;
+            }
             // The air flows against the velocity, at the dynamic pressure ½ρv².
             var speed = velocityBody.Length ();
             ComputeDrag (vehicle.Props, 0.5 * density * speed * speed, density, -velocityBody.NormalizeOrZero (),

@@ -253,6 +253,6 @@ namespace KSA
         /// <summary>
         /// The aerodynamic model of the tree, built at once here.
         /// </summary>
-        public Aero.Aerodynamics AwaitAerodynamics () => new (new Aero.AeroMesh (new Aero.AeroSurface (12 * parts.Count)));
+        public Aero.Aerodynamics AwaitAerodynamics () => new (new Aero.AeroMesh (new Aero.AeroSurface (this)));
     }
 }
