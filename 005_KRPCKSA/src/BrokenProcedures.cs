@@ -33,15 +33,22 @@ namespace KRPC.KSA
         }
 
         /// <summary>
+        /// Whether the assembly is one of the mod's: KRPC.KSA or KRPC.KSA.*.
+        /// </summary>
+        static bool Mod (Assembly assembly)
+        {
+            var name = assembly.GetName ().Name;
+            return name == "KRPC.KSA" || name.StartsWith ("KRPC.KSA.", StringComparison.Ordinal);
+        }
+
+        /// <summary>
         /// The broken RPCs, named Service.Class.Member or Service.Member after their C# members,
         /// each with the reason: the first member its code uses that cannot be resolved.
         /// </summary>
         public static IList<KeyValuePair<string, string>> Find ()
         {
             var broken = new SortedDictionary<string, string> (StringComparer.Ordinal);
-            var assemblies = AppDomain.CurrentDomain.GetAssemblies ()
-                .Where (x => x.GetName ().Name == "KRPC.KSA" || x.GetName ().Name.StartsWith ("KRPC.KSA.", StringComparison.Ordinal));
-            foreach (var type in assemblies.SelectMany (Types)) {
+            foreach (var type in AppDomain.CurrentDomain.GetAssemblies ().Where (Mod).SelectMany (Types)) {
                 var service = type.GetCustomAttribute<KRPCServiceAttribute> ();
                 var cls = type.GetCustomAttribute<KRPCClassAttribute> ();
                 string prefix;
@@ -59,7 +66,8 @@ namespace KRPC.KSA
                         .Where (x => x.IsDefined (typeof (KRPCPropertyAttribute)))
                         .Select (x => Tuple.Create (x.Name, new MethodBase[] { x.GetMethod, x.SetMethod })));
                 foreach (var member in members) {
-                    var reason = member.Item2.Where (x => x != null).Select (MissingMember).FirstOrDefault (x => x != null);
+                    var visited = new HashSet<MethodBase> ();
+                    var reason = member.Item2.Where (x => x != null).Select (x => MissingMember (x, visited)).FirstOrDefault (x => x != null);
                     if (reason != null)
                         broken [prefix + "." + member.Item1] = reason;
                 }
@@ -68,12 +76,13 @@ namespace KRPC.KSA
         }
 
         /// <summary>
-        /// The message of the first member or type used in the method's body that cannot be
-        /// resolved, or null if all resolve.
+        /// The message of the first member or type used in the method's body, or in the bodies of
+        /// the mod's methods that it calls, that cannot be resolved, or null if all resolve. Each
+        /// method in visited is scanned once.
         /// </summary>
-        static string MissingMember (MethodBase method)
+        static string MissingMember (MethodBase method, HashSet<MethodBase> visited)
         {
-            var il = method.GetMethodBody ()?.GetILAsByteArray ();
+            var il = visited.Add (method) ? method.GetMethodBody ()?.GetILAsByteArray () : null;
             if (il == null)
                 return null;
             var typeArguments = method.DeclaringType.IsGenericType ? method.DeclaringType.GetGenericArguments () : null;
@@ -88,11 +97,15 @@ namespace KRPC.KSA
                 case OperandType.InlineField:
                 case OperandType.InlineType:
                 case OperandType.InlineTok:
+                    MemberInfo used;
                     try {
-                        method.Module.ResolveMember (BitConverter.ToInt32 (il, i), typeArguments, methodArguments);
+                        used = method.Module.ResolveMember (BitConverter.ToInt32 (il, i), typeArguments, methodArguments);
                     } catch (Exception e) when (e is MissingMemberException || e is TypeLoadException || e is System.IO.FileNotFoundException) {
                         return e.Message;
                     }
+                    var reason = used is MethodBase callee && Mod (callee.Module.Assembly) ? MissingMember (callee, visited) : null;
+                    if (reason != null)
+                        return reason;
                     i += 4;
                     break;
                 case OperandType.InlineNone:

@@ -39,9 +39,10 @@ namespace KRPC.Tests
 
         /// <summary>
         /// Starts the game with the given settings file, or none, and returns once the mod has
-        /// loaded and a frame has run. The documents folder can be prepared before the start.
+        /// loaded and a frame has run. The documents folder can be prepared before the start. The
+        /// host is ModHost.dll in a folder of its own, by default the one this build made.
         /// </summary>
-        public Game (string settings = null, Action<string> prepare = null)
+        public Game (string settings = null, Action<string> prepare = null, string host = null)
         {
             if (settings != null) {
                 Directory.CreateDirectory (Path.GetDirectoryName (SettingsPath));
@@ -49,7 +50,7 @@ namespace KRPC.Tests
             }
             if (prepare != null)
                 prepare (Documents);
-            var host = typeof (Game).Assembly.GetCustomAttributes<AssemblyMetadataAttribute> ().First (x => x.Key == "ModHost").Value;
+            host ??= ModHost;
             var info = new ProcessStartInfo (Environment.GetEnvironmentVariable ("DOTNET_HOST_PATH") ?? "dotnet") {
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
@@ -77,6 +78,8 @@ namespace KRPC.Tests
                 throw;
             }
         }
+
+        public static string ModHost => typeof (Game).Assembly.GetCustomAttributes<AssemblyMetadataAttribute> ().First (x => x.Key == "ModHost").Value;
 
         public string SettingsPath {
             get { return Path.Combine (Documents, "kRPC", "settings.toml"); }
