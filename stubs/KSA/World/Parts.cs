@@ -205,6 +205,7 @@ namespace KSA
         {
             var moved = parts.Where (p => IsIn (p, subtreeRoot)).ToList ();
             subtreeRoot.Detach ();
+            aerodynamics = null;
             var tree = new PartTree ();
             foreach (var part in moved) {
                 parts.Remove (part);
@@ -224,6 +225,7 @@ namespace KSA
         public void Dispose ()
         {
             disposed = true;
+            aerodynamics = null;
             parts.Clear ();
         }
 
@@ -251,8 +253,10 @@ namespace KSA
         }
 
         /// <summary>
-        /// The aerodynamic model of the tree, built at once here.
+        /// The aerodynamic model of the tree, built at once here and kept until its parts change.
         /// </summary>
-        public Aero.Aerodynamics AwaitAerodynamics () => new (new Aero.AeroMesh (new Aero.AeroSurface (this)));
+        public Aero.Aerodynamics AwaitAerodynamics () => aerodynamics ??= new (new Aero.AeroMesh (new Aero.AeroSurface (this)));
+
+        Aero.Aerodynamics aerodynamics;
     }
 }
