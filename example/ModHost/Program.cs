@@ -184,8 +184,18 @@ namespace ModHost
                 ImGui.Type (Label (rest.Substring (0, equals), out occurrence), rest.Substring (equals + 1), occurrence);
                 break;
             case "print":
+                // The GUI pass, then the shapes drawn in the scene and the messages on screen.
                 foreach (var drawn in ImGui.LastFrame)
                     Console.WriteLine (drawn);
+                var gizmos = global::KSA.Program.GizmosRenderer;
+                foreach (var line in gizmos.Lines)
+                    Console.WriteLine ($"line from {line.From} to {line.To} colour {line.Color}");
+                foreach (var box in gizmos.Boxes)
+                    Console.WriteLine ($"box at {box.Center} half-axes {box.X} {box.Y} {box.Z} colour {box.Color}");
+                foreach (var sphere in gizmos.Spheres)
+                    Console.WriteLine ($"sphere at {sphere.Center} radius {sphere.Radius} colour {sphere.Color}");
+                foreach (var alert in TimedAlert.OnScreen)
+                    Console.WriteLine (alert.Warning ? $"warning \"{alert.Text}\"" : $"message \"{alert.Text}\" colour {alert.Color}");
                 break;
             case "run":
                 framesToRun = int.Parse (rest, System.Globalization.CultureInfo.InvariantCulture);

@@ -97,12 +97,15 @@ namespace KRPC.Tests
         }
 
         /// <summary>
-        /// The console refuses an empty command and one that the game does not have.
+        /// The console runs a game command and returns what it printed; it refuses an empty
+        /// command and one that the game does not have.
         /// </summary>
         [Fact]
-        public void ConsoleRefusesUnknownCommands ()
+        public void ConsoleRunsCommandsAndRefusesUnknownOnes ()
         {
             using var s = new Session ();
+            var output = Value.ToList (s.Call ("KSA", "Debug_static_RunCommand", Rpc.S (" speed  0.5"))).Select (Encode.ToString);
+            Assert.Equal (new [] { "Simulation speed: 0.5" }, output);
             Assert.Equal ("ArgumentException", s.Fail ("KSA", "Debug_static_RunCommand", Rpc.S (" ")).Exception);
             var error = s.Fail ("KSA", "Debug_static_RunCommand", Rpc.S ("  purr 4"));
             Assert.Equal ("ArgumentException", error.Exception);

@@ -178,8 +178,8 @@ namespace KRPC.Tests
         }
 
         /// <summary>
-        /// J4: messages are shown; a screenshot returns the path of a new, complete image in the
-        /// game's screenshot folder, at the scale asked for; a scale out of range is refused.
+        /// J4: messages are shown on screen; a screenshot returns the path of a new, complete image
+        /// in the game's screenshot folder, at the scale asked for; a scale out of range is refused.
         /// </summary>
         [Fact]
         public void MessagesAndScreenshots ()
@@ -187,6 +187,7 @@ namespace KRPC.Tests
             using var s = new Session ();
             s.Call ("KSA", "ShowMessage", Encode.String ("Hello"), Value.Float (2), Wire.Bool (false));
             s.Call ("KSA", "ShowMessage", Encode.String ("Careful"), Value.Float (2), Wire.Bool (true));
+            Assert.Contains ("warning \"Careful\"", s.Game.Print ());
 
             var first = Encode.ToString (s.Call ("KSA", "TakeScreenshot", Encode.SInt32 (1), Wire.Bool (false)));
             var second = Encode.ToString (s.Call ("KSA", "TakeScreenshot", Encode.SInt32 (2), Wire.Bool (true)));

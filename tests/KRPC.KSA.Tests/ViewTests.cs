@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Google.Protobuf;
 using Xunit;
 
@@ -61,8 +62,8 @@ namespace KRPC.Tests
 
         /// <summary>
         /// Text drawn at the vehicle shows in the frame in its colour, goes when hidden; a line
-        /// keeps its ends, a circle its axis as a unit vector; a client clears only its own
-        /// drawings, and a client's drawings go when it disconnects.
+        /// keeps its ends and is drawn in the scene, a circle its axis as a unit vector; a client
+        /// clears only its own drawings, and a client's drawings go when it disconnects.
         /// </summary>
         [Fact]
         public void DrawingsShowUntilHiddenOrTheirClientLeaves ()
@@ -82,6 +83,11 @@ namespace KRPC.Tests
             Assert.DoesNotContain ("Hello kittens", s.Game.Print ());
             var line = Rpc.O (Rpc.Obj (s, "Drawing_static_AddLine", origin, Value.Vector (10, 0, 0), frame, Wire.Bool (true)));
             Assert.Equal (new [] { 10.0, 0, 0 }, Value.ToVector (s.Call ("KSA", "Line_get_End", line)));
+            // The scene shows the line in white, its ends 10 m apart relative to the camera.
+            var drawn = s.Game.WaitFor ("line from").Split ('\n').Single (x => x.StartsWith ("line from"));
+            var n = Regex.Matches (drawn, @"-?[\d.]+(E[-+]\d+)?").Select (x => double.Parse (x.Value)).ToArray ();
+            Assert.Equal (10, Math.Sqrt (Enumerable.Range (0, 3).Sum (i => Math.Pow (n [i + 3] - n [i], 2))), 3);
+            Assert.EndsWith ("colour (1, 1, 1, 1)", drawn);
             // A circle's axis is kept as a unit vector; it must have a direction.
             var circle = Rpc.O (Rpc.Obj (s, "Drawing_static_AddCircle", origin, Value.Vector (0, 0, 2), Value.Float (5), frame, Wire.Bool (true)));
             Assert.Equal (new [] { 0.0, 0, 1 }, Value.ToVector (s.Call ("KSA", "Circle_get_Normal", circle)));

@@ -22,6 +22,11 @@ namespace Brutal.ImGuiApi.Abstractions
 
         public event Action<string, TerminalInterfaceOutputType> OnOutput;
 
+        /// <summary>
+        /// Adds a command to the command library.
+        /// </summary>
+        public void Register (string name, Func<TerminalInterface, string[], bool> run) => StaticCommandLibrary[name] = run;
+
         public void Print (string text, TerminalInterfaceOutputType type = TerminalInterfaceOutputType.Info)
         {
             OnOutput?.Invoke (text, type);

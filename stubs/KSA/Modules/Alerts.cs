@@ -2,6 +2,7 @@
 // drawn in the scene each frame, kept here as the list of what was asked to be drawn), and its
 // timed on-screen alerts.
 using System.Collections.Generic;
+using System.Linq;
 using Brutal.Numerics;
 
 namespace KSA
@@ -11,11 +12,11 @@ namespace KSA
     /// </summary>
     public class GizmosRenderer
     {
-        internal List<(double3 From, double3 To, float4 Color)> Lines { get; } = new ();
+        public List<(double3 From, double3 To, float4 Color)> Lines { get; } = new ();
 
-        internal List<(double3 Center, double3 X, double3 Y, double3 Z, float4 Color)> Boxes { get; } = new ();
+        public List<(double3 Center, double3 X, double3 Y, double3 Z, float4 Color)> Boxes { get; } = new ();
 
-        internal List<(double3 Center, float Radius, float4 Color)> Spheres { get; } = new ();
+        public List<(double3 Center, float Radius, float4 Color)> Spheres { get; } = new ();
 
         public void DrawLine (double3 from, double3 to, float4 color) => Lines.Add ((from, to, color));
 
@@ -59,6 +60,11 @@ namespace KSA
             alerts.RemoveAll (alert => alert.Until <= Now);
             alerts.Add ((text, color, warning, Now + seconds));
         }
+
+        /// <summary>
+        /// The messages not yet expired.
+        /// </summary>
+        public static IEnumerable<(string Text, byte4 Color, bool Warning, double Until)> OnScreen => alerts.Where (alert => alert.Until > Now);
 
         public static void CreateWarning (string text, float seconds) => Add (text, default, true, seconds);
 

@@ -223,6 +223,8 @@ namespace Brutal.Numerics
             B = b;
             A = a;
         }
+
+        public override string ToString () => $"({R}, {G}, {B}, {A})";
     }
 
     public struct Color

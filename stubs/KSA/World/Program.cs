@@ -1,6 +1,8 @@
 // Stands in for the game program: its start, the main viewport with its camera, the controlled
-// vehicle, the pre-render step and the screenshot capture.
+// vehicle, the pre-render step, the screenshot capture, and the game's console commands "time"
+// (prints the game time) and "speed X" (sets the simulation speed).
 using System;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -277,6 +279,19 @@ namespace KSA
             Instance = new Program { _screenshotCapture = new ScreenshotCapture () };
             MainViewport = new GameViewport ();
             TerminalInterface = new TerminalInterface ();
+            TerminalInterface.Register ("time", (terminal, args) => {
+                terminal.Print ("Game time: " + Universe.GetElapsedSeconds ().ToString (CultureInfo.InvariantCulture) + " s");
+                return true;
+            });
+            TerminalInterface.Register ("speed", (terminal, args) => {
+                if (args.Length != 2 || !double.TryParse (args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var speed)) {
+                    terminal.Print ("Usage: speed X", TerminalInterfaceOutputType.Error);
+                    return false;
+                }
+                Universe.SetSimulationSpeed (speed, true);
+                terminal.Print ("Simulation speed: " + Universe.SimulationSpeed.ToString (CultureInfo.InvariantCulture));
+                return true;
+            });
             Universe.NewGame ();
         }
 
