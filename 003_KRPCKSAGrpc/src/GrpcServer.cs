@@ -94,6 +94,7 @@ namespace KRPC.KSA.Grpc
             }
             catch (Exception e)
             {
+                app.DisposeAsync ().AsTask ().GetAwaiter ().GetResult ();
                 app = null;
                 throw new ServerException (e.Message);
             }
@@ -108,6 +109,7 @@ namespace KRPC.KSA.Grpc
                 return;
 
             app.StopAsync ().GetAwaiter ().GetResult ();
+            app.DisposeAsync ().AsTask ().GetAwaiter ().GetResult ();
             app = null;
 
             // Fold the gates into the records before the connections that

@@ -198,8 +198,8 @@ namespace KRPC.KSA
         }
 
         /// <summary>
-        /// A missing key returns the default with no warning. A value of the wrong type or out of
-        /// range logs a warning and returns the default; any other exception propagates.
+        /// A missing key returns the default with no warning. A value of the wrong type, out of
+        /// range or too short logs a warning and returns the default; any other exception propagates.
         /// </summary>
         static T Get<T>(TomlTable table, string key, T defaultValue, Func<TomlValue,T> convert)
         {
@@ -210,7 +210,7 @@ namespace KRPC.KSA
             {
                 return convert(table.GetValue(key));
             }
-            catch (Exception e) when (e is InvalidCastException || e is FormatException || e is OverflowException)
+            catch (Exception e) when (e is InvalidCastException || e is FormatException || e is OverflowException || e is InvalidOperationException)
             {
                 Logger.WriteLine($"The setting {key} in the settings file is not valid, using the default", Logger.Severity.Warning);
                 return defaultValue;

@@ -61,6 +61,7 @@ namespace KRPC.Drawing
             label.fontSize = 12;
             label.anchor = TextAnchor.LowerCenter;
             labelRenderer = labelObject.GetComponent<MeshRenderer> ();
+            label.font = Resources.GetBuiltinResource<Font> ("Arial.ttf");
             labelRenderer.material = label.font.material;
             labelRenderer.enabled = false;
             Color = new ColorRGB (1f, 1f, 1f);

@@ -1,5 +1,6 @@
-// Stand-in for UnityEngine.TextMesh and Font of the Unity engine: text drawn in the scene by the
-// MeshRenderer that comes with it, in the engine's built-in font unless another is given.
+// Stand-in for UnityEngine.TextMesh, Font and Resources of the Unity engine: text drawn in the
+// scene by the MeshRenderer that comes with it, in the font it is given (none at first), and the
+// engine's built-in font, found by its file name.
 namespace UnityEngine
 {
     public sealed class TextMesh : Component
@@ -18,7 +19,6 @@ namespace UnityEngine
         {
             if (gameObject.GetComponent<MeshRenderer> () == null)
                 gameObject.AddComponent<MeshRenderer> ();
-            font = Font.BuiltIn;
         }
     }
 
@@ -35,5 +35,11 @@ namespace UnityEngine
                 return builtIn;
             }
         }
+    }
+
+    public static class Resources
+    {
+        public static T GetBuiltinResource<T> (string path) where T : Object
+            => path == Font.BuiltIn.name + ".ttf" ? Font.BuiltIn as T : null;
     }
 }

@@ -55,6 +55,29 @@ namespace KRPC.Tests
             }
         }
 
+        /// <summary>
+        /// Clients that leave in the same frame are all gone from the server before the first of
+        /// them is announced.
+        /// </summary>
+        [Fact]
+        public void ClientsLeavingTogetherAreAnnouncedAfterTheUpdate ()
+        {
+            using (var server = new Running ()) {
+                var left = new System.Collections.Concurrent.ConcurrentQueue<int> ();
+                server.Server.OnClientDisconnected += (sender, args) => left.Enqueue (server.Server.Clients.Count ());
+                var first = new Client (server.Port);
+                var second = new Client (server.Port);
+                Assert.Equal (ConnectionResponse.Types.Status.Ok, first.Connect ("Val").Status);
+                Assert.Equal (ConnectionResponse.Types.Status.Ok, second.Connect ("Gene").Status);
+                server.BetweenFrames (() => {
+                    first.Dispose ();
+                    second.Dispose ();
+                    System.Threading.Thread.Sleep (200);
+                });
+                Assert.Equal (new [] { 0, 0 }, left);
+            }
+        }
+
         [Fact]
         public void DeniedClientIsRefused ()
         {

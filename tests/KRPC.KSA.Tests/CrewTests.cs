@@ -200,6 +200,10 @@ namespace KRPC.Tests
             Assert.True (Rpc.Float (s, "MissionSupplies_TimeLeft", supplies, Rpc.I (0)) < air);
             for (int leg = 0; leg < 3; leg++)
                 Assert.Equal (2, Rpc.Int (s, "HabitatZone_PlannedKittens", Rpc.O (zone), Rpc.I (leg)));
+            // With one kitten out on EVA the air lasts longer, and a new query says so.
+            s.Call ("KSA", "Kitten_GoOnEva", Rpc.O (Rpc.Objs (s, "Vehicle_get_Crew", Rpc.O (v)) [0]));
+            Assert.Equal (Rpc.Float (s, "LifeSupport_get_AirTime", Rpc.O (Rpc.Obj (s, "HabitatZone_get_LifeSupport", Rpc.O (zone)))),
+                Rpc.Float (s, "MissionSupplies_TimeLeft", supplies, Rpc.I (0)), 0);
         }
 
         /// <summary>

@@ -119,9 +119,10 @@ http_allowed_origins = ""http://example.test""
         /// <summary>
         /// What the file cannot hold is dropped or mended, with a warning where a reader would
         /// lose something: a server of an unknown protocol, a server setting that is no string,
-        /// integer or boolean, and a value of the wrong range; values past their limits are
-        /// clamped, a missing name is made up, and unknown expanded servers are dropped. A server
-        /// whose settings make no server is logged and left out, and the others still start.
+        /// integer or boolean, a value of the wrong range and a window rect of two numbers; values
+        /// past their limits are clamped, a missing name is made up, and unknown expanded servers
+        /// are dropped. A server whose settings make no server is logged and left out, and the
+        /// others still start.
         /// </summary>
         [Fact]
         public void InvalidEntriesAreDroppedOrMended ()
@@ -131,6 +132,7 @@ http_allowed_origins = ""http://example.test""
 target_frame_rate = 5000
 max_time_per_frame = 5
 max_call_wait = -1
+main_window_rect = [10, 20]
 expanded_servers = [""" + First + @""", ""not an id""]
 
 [[servers]]
@@ -160,6 +162,7 @@ tcp_ratio = 1.5
             var log = game.Log;
             Assert.Contains ("WARNING: Ignoring a server in the settings file that is not valid", log);
             Assert.Contains ("WARNING: The setting max_call_wait in the settings file is not valid", log);
+            Assert.Contains ("WARNING: The setting main_window_rect in the settings file is not valid", log);
             Assert.Contains ("WARNING: The setting tcp_ratio of server", log);
             Assert.Contains ("ERROR: Failed to create server 'Nowhere'", log);
             using var client = new Client (port);

@@ -131,7 +131,7 @@ namespace KRPC.KSA.Services
 				if (!(value >= 15f && value <= 120f))
 					throw new ArgumentOutOfRangeException(nameof(FieldOfView));
 
-				Viewport.GetCamera().SetFieldOfView((float)value);
+				Viewport.GetCamera().SetFieldOfView((float)(value * RadiansPerDegree));
 			} // end set
 		} // end
 

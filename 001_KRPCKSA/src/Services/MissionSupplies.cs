@@ -50,6 +50,7 @@ public class MissionSupplies : Equatable<MissionSupplies>, IGameObjectState
         // The buffers are static and shared by every instance, so each run clears and refills
         // them. A result must be taken out before the next call.
         forecasts.Clear ();
+        missions.Clear ();
         global::KSA.LifeSupport.ComputeZoneForecasts (tree, tree.Moles.States, null, false,
             global::KSA.LifeSupport.GetFlightAir (tree), forecasts);
         global::KSA.MissionSupplies.Compute (tree, zones, forecasts, ref legs, missions);

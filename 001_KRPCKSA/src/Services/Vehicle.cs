@@ -344,9 +344,10 @@ namespace KRPC.KSA.Services
 		[KRPCProperty (Nullable = true)]
 		public CrewEvent? NextCrewEvent {
 			get {
-				// The first queued event is taken as the next one. An empty queue gives null
-				// instead of throwing.
-				var queue = CrewEvent.Of (this);
+				// The first event still to come is the next one; past events are skipped. An empty
+				// queue gives null instead of throwing.
+				var now = global::KSA.Universe.GetElapsedSeconds ();
+				var queue = CrewEvent.Of (this).FindAll (e => e.UT > now);
 				return queue.Count == 0
 					? null
 					: queue[0];

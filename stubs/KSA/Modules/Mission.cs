@@ -255,7 +255,6 @@ namespace KSA
         public static void Compute (PartTree tree, ReadOnlySpan<HabitatZone> zones, List<LifeSupportForecast> forecasts,
             ref MissionLegs legs, List<ZoneMission> missions)
         {
-            missions.Clear ();
             var now = Universe.GetElapsedTime ();
             var end = now + legs.Total;
             foreach (var zone in zones) {

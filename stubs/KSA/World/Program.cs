@@ -67,9 +67,9 @@ namespace KSA
         public double GetFieldOfView () => fieldOfView;
 
         /// <summary>
-        /// Sets the vertical field of view in degrees.
+        /// Sets the vertical field of view in radians.
         /// </summary>
-        public void SetFieldOfView (float degrees) => fieldOfView = degrees * Math.PI / 180;
+        public void SetFieldOfView (float radians) => fieldOfView = radians;
 
         public void SetFollow (IFollowable target, bool keepView, bool animate, bool fromPlayer) => Following = target;
 

@@ -248,7 +248,6 @@ namespace KRPC.Server.Message
                 return;
             connection.Disconnected ();
             connections.Remove (args.Client);
-            RaiseSessionsEnded ();
         }
     }
 }
