@@ -38,7 +38,7 @@ namespace KRPC.Server.Message
         /// This equals the initial buffer size, so ReadAvailable with this limit stops once the
         /// buffer is full and never grows it; larger messages are completed by Receive.
         /// </summary>
-        const int ReadAheadBytes = 1 << 16;
+        const int ReadAheadBytes = BUFFER_INITIAL_SIZE;
         // Encoded bytes held back before they are sent, at most.
         const int MaxHeldBackBytes = 1 << 16;
         /// <summary>
@@ -512,7 +512,7 @@ namespace KRPC.Server.Message
                 return;
             // A response with no requests after it goes out at once; otherwise
             // it is held back, to be sent together with the responses after it.
-            TryWrite (envelope.Set (2, response.ToProtobufMessage ()), !inbox.IsEmpty);
+            TryWrite (envelope.Set (Schema.KRPC.Message.ResponseFieldNumber, response.ToProtobufMessage ()), !inbox.IsEmpty);
         }
 
         /// <summary>
@@ -524,7 +524,7 @@ namespace KRPC.Server.Message
                 return;
             // streamUpdate is one instance reused for every update; EndSession clears it.
             streamUpdate.Set (update);
-            TryWrite (envelope.Set (3, streamUpdate), false);
+            TryWrite (envelope.Set (Schema.KRPC.Message.StreamUpdateFieldNumber, streamUpdate), false);
         }
 
         /// <summary>
@@ -720,11 +720,11 @@ namespace KRPC.Server.Message
             if (e.Request.ShouldAllow) {
                 var response = new ConnectionResponse ();
                 response.Status = ConnectionResponse.Types.Status.Ok;
-                response.ProtocolVersion = 2;
+                response.ProtocolVersion = ProtocolVersion.Current;
                 response.ClientIdentifier = Google.Protobuf.ByteString.CopyFrom (session.Guid.ToByteArray ());
                 // If the response cannot be written, TryWrite has already closed the connection,
                 // so the session never starts.
-                if (!TryWrite (envelope.Set (5, response)))
+                if (!TryWrite (envelope.Set (Schema.KRPC.Message.ConnectionResponseFieldNumber, response)))
                     return;
                 state = State.Session;
                 // Set only after the response has been written, so SessionEnded is reported only
@@ -752,7 +752,7 @@ namespace KRPC.Server.Message
                 // The client that has stopped is gone, so there is no
                 // need to read what it sent.
                 bufferSize = 0;
-            EndWith (envelope.Set (5, response));
+            EndWith (envelope.Set (Schema.KRPC.Message.ConnectionResponseFieldNumber, response));
         }
 
         /// <summary>
@@ -778,7 +778,7 @@ namespace KRPC.Server.Message
             var disconnect = new Schema.KRPC.Disconnect ();
             disconnect.Reason = reason;
             disconnect.Message = message;
-            return envelope.Set (6, disconnect);
+            return envelope.Set (Schema.KRPC.Message.DisconnectFieldNumber, disconnect);
         }
 
         /// <summary>
