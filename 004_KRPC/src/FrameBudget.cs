@@ -122,9 +122,9 @@ namespace KRPC
             long sum = 0;
             for (int i = 0; i < count; i++)
                 sum += sorted[i];
-            long median = sum / count;
+            long mean = sum / count;
 
-            if (median > targetPeriod) {
+            if (mean > targetPeriod) {
                 // A cut waits for a full window and for 8 measured frames after the previous cut.
                 // The initial sinceCut lets the first full window cut at once.
                 if (sinceCut < cutInterval || frames < windowFrames)
@@ -138,7 +138,7 @@ namespace KRPC
                     // Cuts by how far the mean period overshoots the target, and never rises above
                     // the current budget or drops below the floor. For example, 4 ms mean spent
                     // with a 1.5 ms overshoot gives 2.5 ms.
-                    Budget = Math.Max (floor, Math.Min (Budget, meanSpent - (median - targetPeriod)));
+                    Budget = Math.Max (floor, Math.Min (Budget, meanSpent - (mean - targetPeriod)));
                     sinceCut = 0;
                 }
             } else if (bound == true)
