@@ -80,15 +80,15 @@ namespace KRPC {
       var n = count > 0 ? count : 1;
       for (var i = 0; i < n; i++) {
         // With no samples yet, the prior stands in as the one gap.
-        var set = (count > 0 ? window [i] : priorTicks) - elapsed;
-        if (set <= 0)
+        var gap = (count > 0 ? window [i] : priorTicks) - elapsed;
+        if (gap <= 0)
           continue;
         pending++;
-        if (set > limit)
+        if (gap > limit)
           continue;
         due++;
-        projected += set;
-        latest = Math.Max (latest, set);
+        projected += gap;
+        latest = Math.Max (latest, gap);
       }
       if (due == 0)
         return 0;

@@ -3,7 +3,7 @@ using System.Diagnostics;
 namespace KRPC.Utils {
     sealed class ExponentialMovingAverage {
         double value;
-        readonly double w;
+        readonly double meanLifetime;
         readonly Stopwatch timer;
         long lastUpdate;
 
@@ -12,7 +12,7 @@ namespace KRPC.Utils {
         /// </summary>
         public ExponentialMovingAverage(double meanLifetime = 1.0) {
             value = 0.0;
-            w = meanLifetime;
+            this.meanLifetime = meanLifetime;
             timer = Stopwatch.StartNew ();
             lastUpdate = timer.ElapsedTicks;
         }
@@ -23,7 +23,7 @@ namespace KRPC.Utils {
             lastUpdate = now;
             // The weight grows with the gap since the last call: with meanLifetime 1, a 1 s gap
             // gives 1 − e^−1 ≈ 0.63, while back-to-back calls barely move the value.
-            double weight = 1.0 - Math.Exp (-deltaWallClockTime / w);
+            double weight = 1.0 - Math.Exp (-deltaWallClockTime / meanLifetime);
             // The value starts at 0, so early results are pulled toward 0.
             value = weight * newValue + (1.0 - weight) * value;
             return (float)value;

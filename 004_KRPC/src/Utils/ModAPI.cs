@@ -147,9 +147,9 @@ namespace KRPC.Utils
             if (getter == null) {
                 // The getter goes through Bind, which records the member or throws, once. The
                 // setter is a bare stub, so the same member is not recorded twice.
-                Func<TInstance, TValue> stub = Bind<Func<TInstance, TValue>> (null, name);
-                Action<TInstance, TValue> unstub = Stub<Action<TInstance, TValue>> (name);
-                return new Field<TInstance, TValue> (stub, unstub);
+                Func<TInstance, TValue> getterStub = Bind<Func<TInstance, TValue>> (null, name);
+                Action<TInstance, TValue> setterStub = Stub<Action<TInstance, TValue>> (name);
+                return new Field<TInstance, TValue> (getterStub, setterStub);
             }
             // A member that can be read but not written is recorded under the same Type.Member
             // name, or throws when required.
@@ -166,9 +166,9 @@ namespace KRPC.Utils
         {
             Func<TInstance, TValue> getter = Accessor.Getter<TInstance, TValue> (type, name);
             if (getter == null) {
-                Func<TInstance, TValue> stub = Bind<Func<TInstance, TValue>> (null, name);
-                Action<TInstance, TValue> unstub = Stub<Action<TInstance, TValue>> (name);
-                return new Field<TInstance, TValue> (stub, unstub);
+                Func<TInstance, TValue> getterStub = Bind<Func<TInstance, TValue>> (null, name);
+                Action<TInstance, TValue> setterStub = Stub<Action<TInstance, TValue>> (name);
+                return new Field<TInstance, TValue> (getterStub, setterStub);
             }
             Action<TInstance, TValue> setter = Bind (Accessor.ReadOnlySetter<TInstance, TValue> (type, name), name);
             return new Field<TInstance, TValue> (getter, setter);
