@@ -141,7 +141,7 @@ namespace KRPC
                     Budget = Math.Max (floor, Math.Min (Budget, meanSpent - (mean - targetPeriod)));
                     sinceCut = 0;
                 }
-            } else if (bound == true)
+            } else if (bound)
                 Budget = Math.Min (max, Budget + Budget / 8 + growthTicks);
         }
     }
