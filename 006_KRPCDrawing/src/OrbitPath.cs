@@ -10,8 +10,8 @@ namespace KRPC.Drawing
     [KRPCClass (Service = "Drawing")]
     public class OrbitPath : Path<OrbitPath>
     {
-        const int pointsPerTurn = 256;
-        const int minPoints = 8;
+        const int segmentsPerTurn = 256;
+        const int minSegments = 8;
         /// <summary>
         /// Stops short of the hyperbola's asymptote, where the radius is infinite. For e = 2, the
         /// asymptote is acos(-0.5) ≈ 2.094 rad, and the limit used is ≈ 2.073 rad.
@@ -95,15 +95,15 @@ namespace KRPC.Drawing
                 }
             }
             // A whole closed orbit ends where it starts, so the final point is left out
-            bool open = WholeOrbit && max >= System.Math.PI;
-            // Uses 256 points per full turn and never fewer than 8 segments. A span of π gives 128
+            bool closed = WholeOrbit && max >= System.Math.PI;
+            // Uses 256 segments per full turn and never fewer than 8. A span of π gives 128
             // segments.
-            int completeSegments = System.Math.Max (minPoints,
-                (int)System.Math.Ceiling (pointsPerTurn * (end - start) / (2.0 * System.Math.PI)));
-            int lastIndex = open ? completeSegments - 1 : completeSegments;
+            int segments = System.Math.Max (minSegments,
+                (int)System.Math.Ceiling (segmentsPerTurn * (end - start) / (2.0 * System.Math.PI)));
+            int lastIndex = closed ? segments - 1 : segments;
             var points = new List<Vector3d> (lastIndex + 1);
             for (int i = 0; i <= lastIndex; i++)
-                points.Add (orbit.getPositionFromTrueAnomaly (start + (end - start) * i / completeSegments));
+                points.Add (orbit.getPositionFromTrueAnomaly (start + (end - start) * i / segments));
             return points;
         }
 
