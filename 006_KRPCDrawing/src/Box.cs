@@ -109,7 +109,7 @@ namespace KRPC.Drawing
             for (var i = 0; i < corners.Length; i++) {
                 var corner = corners [i];
                 // For size (2, 4, 6), corner (+1, -1, +1) gives (1, -2, 3) before rotation.
-                var relativeCorner = (Vector3d)(rotation * new Vector3d(0.5*size.x*corner.x, 0.5*size.y*corner.y, 0.5*size.z*corner.z));
+                var relativeCorner = rotation * new Vector3d(0.5*size.x*corner.x, 0.5*size.y*corner.y, 0.5*size.z*corner.z);
                 vertices [i] = View.ToView (ReferenceFrame.PositionToWorldSpace (center + relativeCorner));
             }
 
