@@ -132,7 +132,7 @@ namespace KRPC.Drawing
         
         /// <summary>
         /// The angle that the arc spans, in radians.
-        /// The angle is measured in the direction <see cref="Normal"/> x <see cref="startDirection"/>; that is,
+        /// The angle is measured in the direction <see cref="Normal"/> x <see cref="StartDirection"/>; that is,
         /// the left-hand side of the cross-product.
         /// </summary>
         [KRPCProperty]
