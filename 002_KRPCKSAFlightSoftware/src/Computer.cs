@@ -120,11 +120,11 @@ public class Computer : Equatable<Computer>, IGameObjectState
         // is built.
         if (sources.Count == 0)
             throw new ArgumentException("The program has no .c or .kasm file", nameof(files));
-        var project = new global::KSA.Kfs.KAsm.Assembler(tables, part, layout)
+        var assembler = new global::KSA.Kfs.KAsm.Assembler(tables, part, layout)
         {
             ProjectFiles = name => files.TryGetValue(name, out var text) ? text : null,
         };
-        var assembled = project.Assemble(sources);
+        var assembled = assembler.Assemble(sources);
         return (assembled.Ok ? assembled.Image : null, assembled.Diagnostics);
     }
 
