@@ -379,7 +379,7 @@ public class Computer : Equatable<Computer>, IGameObjectState
                 return (Address: leaf.Address, Bytes: Encode(leaf, x.Value));
             }).ToList();
             foreach (var (address, bytes) in writes)
-                c.Machine.WriteRam((int) address, bytes);
+                c.Machine.WriteRam(address, bytes);
             c.Republish();
         });
     }
