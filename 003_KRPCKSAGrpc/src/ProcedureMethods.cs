@@ -61,11 +61,10 @@ namespace KRPC.KSA.Grpc
                     var (serviceName, methodName) = GrpcName (service.Name, procedure.Name);
                     var method = new Method<byte[], byte[]> (
                         MethodType.Unary, prefix + serviceName + "Service", methodName, bytes, bytes);
-                    var signature = procedure;
                     context.AddUnaryMethod (
                         method,
                         Array.Empty<object> (),
-                        (_, request, call) => Invoke (signature, request, call));
+                        (_, request, call) => Invoke (procedure, request, call));
                     Count++;
                 }
             }
