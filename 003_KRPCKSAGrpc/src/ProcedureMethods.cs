@@ -83,20 +83,20 @@ namespace KRPC.KSA.Grpc
             // Make), and WarpTo gives (service, WarpTo).
             var parts = procedure.Split ('_');
             // A procedure that belongs to no class stays under the service.
-            var service2 = service;
-            int j = 0;
+            var owner = service;
+            int first = 0;
             // A leading get or set marks a property of the service itself, not a class.
             if (parts.Length > 1 && parts [0] is not "get" and not "set")
             {
-                service2 = parts [0];
-                j = 1;
+                owner = parts [0];
+                first = 1;
             }
-            return parts [j] switch
+            return parts [first] switch
             {
-                "get" => (service2, "Get" + parts [j + 1]),
-                "set" => (service2, "Set" + parts [j + 1]),
-                "static" => (service2, parts [j + 1]),
-                _ => (service2, parts [j])
+                "get" => (owner, "Get" + parts [first + 1]),
+                "set" => (owner, "Set" + parts [first + 1]),
+                "static" => (owner, parts [first + 1]),
+                _ => (owner, parts [first])
             };
         }
 
