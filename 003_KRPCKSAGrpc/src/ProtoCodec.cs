@@ -223,11 +223,11 @@ namespace KRPC.KSA.Grpc
                 foreach (DictionaryEntry entry in (IDictionary)value) {
                     // Each entry is a separate length-delimited message with the key in field 1
                     // and the value in field 2, the protobuf map layout.
-                    WriteMessageField (output, field, entry_ => {
-                        WriteField (entry_, 1, entry.Key, spec.Types [0]);
+                    WriteMessageField (output, field, message => {
+                        WriteField (message, 1, entry.Key, spec.Types [0]);
                         // Values go through WriteElement directly, so every entry carries a value
                         // field even when its value is null.
-                        WriteElement (entry_, 2, entry.Value, spec.Types [1]);
+                        WriteElement (message, 2, entry.Value, spec.Types [1]);
                     });
                 }
                 break;
