@@ -17,12 +17,6 @@ namespace KRPC.KSA
     /// </summary>
     internal sealed class ConfigurationFile
     {
-        /// <summary>
-        /// The gRPC protocol, <see cref="Server.Protocol.gRPC"/>, which is stored in the settings
-        /// file by its name.
-        /// </summary>
-        public const Server.Protocol GrpcProtocol = (Server.Protocol)100;
-
         private readonly string path;
 
         // The file could not be read or parsed, so it is left untouched to spare the hand edits
@@ -251,7 +245,7 @@ namespace KRPC.KSA
             var protocol = Get<string> (table, "protocol", null, x => ((TomlString)x).Value);
             Server.Protocol parsed;
             if (protocol == "gRPC")
-                parsed = GrpcProtocol;
+                parsed = Server.Protocol.gRPC;
             else if (protocol == null || !Enum.TryParse (protocol, out parsed) || !Enum.IsDefined (parsed))
                 return null;
 
@@ -338,7 +332,7 @@ namespace KRPC.KSA
                 toml.Append ("# Protobuf_SerialIO, JSON_Over_HTTP or gRPC\n");
                 // gRPC is written by name to match ParseServer; the other protocols by enum name,
                 // which Enum.TryParse reads back.
-                AppendValue (toml, "protocol", server.Protocol == GrpcProtocol ? "gRPC" : server.Protocol.ToString ());
+                AppendValue (toml, "protocol", server.Protocol == Server.Protocol.gRPC ? "gRPC" : server.Protocol.ToString ());
                 // NumberStyles.None takes only digits, so values such as -1, +5 or one beyond the
                 // long range stay strings.
                 foreach (var setting in server.Settings)
