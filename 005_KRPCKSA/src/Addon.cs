@@ -212,8 +212,8 @@ namespace KRPC.KSA
             var changed = MainWindow.IsShown != c.MainWindowVisible || InfoWindow.IsShown != c.InfoWindowVisible;
             // A moved or resized window is saved only after the button is released, so a drag
             // writes the file once rather than every frame.
-            var dragging = !mouseDown && (!MainWindow.Rect.Equals(c.MainWindowPosition) || !InfoWindow.Rect.Equals(c.InfoWindowPosition));
-            if (changed || dragging)
+            var moved = !mouseDown && (!MainWindow.Rect.Equals(c.MainWindowPosition) || !InfoWindow.Rect.Equals(c.InfoWindowPosition));
+            if (changed || moved)
             {
                 c.MainWindowVisible = MainWindow.IsShown;
                 c.InfoWindowVisible = InfoWindow.IsShown;
