@@ -45,9 +45,9 @@ namespace KRPC.KSA
         {
             foreach (var directory in directories) {
                 // Matched by simple name only; the requested version is not checked.
-                var assembly = Path.Combine (directory, name.Name + ".dll");
-                if (File.Exists (assembly))
-                    return LoadFromAssemblyPath (assembly);
+                var path = Path.Combine (directory, name.Name + ".dll");
+                if (File.Exists (path))
+                    return LoadFromAssemblyPath (path);
             }
             return parent.LoadFromAssemblyName (name);
         }
