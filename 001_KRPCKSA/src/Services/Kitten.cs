@@ -107,7 +107,7 @@ namespace KRPC.KSA.Services
         public DeathCause? CauseOfDeath
         {
             // The stored cause is reported only for killed kittens. Otherwise it is null.
-            get { var k = Entry; return k.Kia ? k.CauseOfDeath.Map<DeathCause>() : (DeathCause?)null; }
+            get { var k = Entry; return k.Kia ? k.CauseOfDeath.Map<DeathCause>() : null; }
         }
 
         /// <summary>
