@@ -150,7 +150,7 @@ namespace KRPC.KSA.Services {
             // The second value is used as mass flow: Isp = thrust / (flow × 9.80665). For example,
             // 2000 N at 0.5 kg/s gives about 407.9 s. A flow of zero or less returns 0 instead of
             // dividing by zero.
-            return (float)(mass > 0 ? thrust / (mass * 9.80665) : 0);
+            return (float)(mass > 0 ? thrust / (mass * Engines.G0) : 0);
         }
 
         /// <summary>
@@ -228,7 +228,7 @@ namespace KRPC.KSA.Services {
                 // reflects the set throttle even when the engine is not currently producing
                 // thrust.
                 var (thrust, mass) = Engines.Performance (Part.InternalVehicle, engine, true);
-                return (float)(mass > 0 ? thrust / (mass * 9.80665) : 0);
+                return (float)(mass > 0 ? thrust / (mass * Engines.G0) : 0);
             }
         }
     }

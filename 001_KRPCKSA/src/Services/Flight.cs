@@ -353,7 +353,7 @@ namespace KRPC.KSA.Services {
         /// The current G force acting on the vehicle, in g.
         /// </summary>
         [KRPCProperty]
-        public float GForce => (float)(InternalVehicle.AccelerationBody.Length () / 9.80665);
+        public float GForce => (float)(InternalVehicle.AccelerationBody.Length () / Engines.G0);
 
         /// <summary>
         /// Altitude above the sea level or topography of the terrain of the body.

@@ -267,7 +267,7 @@ namespace KRPC.KSA.Services
 				// Isp = thrust / (massFlow · g0) with standard gravity g0 = 9.80665 m/s². Example:
 				// 100000 N at 34 kg/s gives 100000 / 333.43 ≈ 300 s. With no mass flow it returns
 				// 0 instead of dividing by zero.
-				return (float)(massFlow > 0 ? thrust / (massFlow * 9.80665) : 0);
+				return (float)(massFlow > 0 ? thrust / (massFlow * KRPC.KSA.Utils.Engines.G0) : 0);
 			}
 		}
 
