@@ -146,11 +146,11 @@ namespace KRPC.KSA.Services {
         /// </summary>
         [KRPCMethod]
         public float SpecificImpulseAt (float pressure) {
-            var (thrust, mass) = PerformanceAt (pressure);
-            // The second value is used as mass flow: Isp = thrust / (flow × 9.80665). For example,
+            var (thrust, massFlow) = PerformanceAt (pressure);
+            // Isp = thrust / (mass flow × 9.80665). For example,
             // 2000 N at 0.5 kg/s gives about 407.9 s. A flow of zero or less returns 0 instead of
             // dividing by zero.
-            return (float)(mass > 0 ? thrust / (mass * Engines.G0) : 0);
+            return (float)(massFlow > 0 ? thrust / (massFlow * Engines.G0) : 0);
         }
 
         /// <summary>
@@ -227,8 +227,8 @@ namespace KRPC.KSA.Services {
                 // Uses the same performance call as AvailableThrust, not Thrust, so the result
                 // reflects the set throttle even when the engine is not currently producing
                 // thrust.
-                var (thrust, mass) = Engines.Performance (Part.InternalVehicle, engine, true);
-                return (float)(mass > 0 ? thrust / (mass * Engines.G0) : 0);
+                var (thrust, massFlow) = Engines.Performance (Part.InternalVehicle, engine, true);
+                return (float)(massFlow > 0 ? thrust / (massFlow * Engines.G0) : 0);
             }
         }
     }

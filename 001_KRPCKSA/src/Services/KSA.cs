@@ -495,10 +495,10 @@ namespace KRPC.KSA.Services
             Ray ray = new(double3.Zero, dir);
             distance = double.PositiveInfinity;
             PartLib? closest = null;
-            // Scratch values required by RayCastEgo. Only dist is read afterwards.
-            double dist = 0, dist2 = 0;
-            double3 vector1 = default, vector2 = default, vector3 = default, vector4 = default;
-            PartLib? part1 = null, part2 = null;
+            // Scratch values required by RayCastEgo. Only partDistance is read afterwards.
+            double partDistance = 0, exitDistance = 0;
+            double3 point = default, normal = default, exitPoint = default, exitNormal = default;
+            PartLib? hitPart = null, fullPart = null;
             foreach (var vehicle in Utils.Vehicles.All)
             {
                 var parts = vehicle.Parts;
@@ -508,13 +508,13 @@ namespace KRPC.KSA.Services
                 double4x4 matrix = vehicle.GetMatrixAsmb2Ego(vehicle.GetPositionEcl() - pos);
                 for (int i = 0; i < data.Length; ++i)
                 {
-                    if (data[i].RayCastEgo(ref matrix, ray, ref dist, ref dist2,
-                        ref vector1, ref vector2,
-                        ref vector3, ref vector4,
-                        ref part1, ref part2)
-                        && dist < distance)
+                    if (data[i].RayCastEgo(ref matrix, ray, ref partDistance, ref exitDistance,
+                        ref point, ref normal,
+                        ref exitPoint, ref exitNormal,
+                        ref hitPart, ref fullPart)
+                        && partDistance < distance)
                     {
-                        distance = dist;
+                        distance = partDistance;
                         closest = data[i];
                     }
                 }

@@ -182,7 +182,7 @@ public class Part : Equatable<Part>, IGameObjectState
                 double.NaN
             );
             // Reuses the static doseTerms buffer rather than allocating a list on each read.
-            var particlePass = ParticleEvents.ComputeDoseRate(
+            var particleDose = ParticleEvents.ComputeDoseRate(
                 posEcl, vehicle.Parent,
                 doseRates.StarExposure,
                 Universe.GetElapsedSeconds(),
@@ -191,11 +191,11 @@ public class Part : Equatable<Part>, IGameObjectState
 
             // transmission is passed by ref, so the next line uses whatever Through leaves in it.
             // Keep these two steps in this order.
-            var lunaDose = doseRates.Through(ref transmission);
+            var shieldedDose = doseRates.Through(ref transmission);
 
             // The particle-event rate is scaled by the star component of the transmission only.
-            var starDose = particlePass * transmission.Star;
-            return (float)(lunaDose + starDose).Value();
+            var starDose = particleDose * transmission.Star;
+            return (float)(shieldedDose + starDose).Value();
         }
     }
 

@@ -198,7 +198,7 @@ namespace KRPC.KSA.Services
 				// The stored tensor is symmetric and only keeps the lower triangle (XX, YX, YY,
 				// ZX, ZY, ZZ). So YX also stands in for XY, ZX for XZ and ZY for YZ when forming
 				// I·axis.
-				var temp = new double3(
+				var inertiaAxis = new double3(
 				    inertia.XX * axis.X + inertia.YX * axis.Y + inertia.ZX * axis.Z,
 				    inertia.YX * axis.X + inertia.YY * axis.Y + inertia.ZY * axis.Z,
 				    inertia.ZX * axis.X + inertia.ZY * axis.Y + inertia.ZZ * axis.Z
@@ -207,7 +207,7 @@ namespace KRPC.KSA.Services
 				// Entry [i,j] is axis_i·(I·axis_j). The result is therefore symmetric like the
 				// input, and its trace is unchanged by the rotation.
 				for(var i = 0; i < 3; ++i)
-					inertiaTensor[i, j] = double3.Dot (axes[i], temp);
+					inertiaTensor[i, j] = double3.Dot (axes[i], inertiaAxis);
 			}
 
 			return inertiaTensor;
@@ -753,16 +753,16 @@ namespace KRPC.KSA.Services
 			{
 				var vehicle = InternalVehicle;
 				var plan = vehicle.BurnPlan;
-				var removed = new List<Burn> ();
-				global::KSA.Burn temp;
+				var burns = new List<Burn> ();
+				global::KSA.Burn burn;
 				for(int i = 0; i < plan.BurnCount; i++)
 				{
 					// Slots that TryGetBurn cannot return, and departure burns owned by a parent,
 					// are skipped. The list keeps plan order otherwise.
-					if(plan.TryGetBurn(i, out temp) && !temp.ParentDepartureBurn)
-						removed.Add (new (vehicle, temp));
+					if(plan.TryGetBurn(i, out burn) && !burn.ParentDepartureBurn)
+						burns.Add (new (vehicle, burn));
 				}
-				return removed;
+				return burns;
 			}
 		}
 
