@@ -25,7 +25,7 @@ namespace KRPC.KSA.Utils
             get {
                 var result = new List<Vehicle> ();
                 foreach (var body in System.All.OfType<Vehicle> ()) {
-                    // Kerbal EVA bodies are left out of the vehicle list.
+                    // Kittens on EVA are left out of the vehicle list.
                     if (!(body is KittenEva))
                         result.Add (body);
                 }
