@@ -265,9 +265,9 @@ namespace KRPC.KSA.Services {
         public float DoseRate {
             get {
                 var vehicle = InternalVehicle;
-                var radii = vehicle.GetPositionCci ();
+                var positionCci = vehicle.GetPositionCci ();
                 var positionEcl = vehicle.GetPositionEcl ();
-                var rates = Radiation.ComputeDoseRates (vehicle.Parent, radii, positionEcl, Double.NaN);
+                var rates = Radiation.ComputeDoseRates (vehicle.Parent, positionCci, positionEcl, Double.NaN);
                 var events = ParticleEvents.ComputeDoseRate (positionEcl, vehicle.Parent,
                     rates.StarExposure, Universe.GetElapsedSeconds (), doseTerms);
                 // This is the sum of the base dose rate and the particle-event contribution at the
@@ -587,11 +587,11 @@ namespace KRPC.KSA.Services {
         /// </summary>
         private Tuple<double, double, double> SurfaceDirection (double3 axis, ReferenceFrame referenceFrame) {
             var vehicle = InternalVehicle;
-            var dynamic = VehicleReferenceFrameEx.GetVlf2Cci (
+            var vlf2Cci = VehicleReferenceFrameEx.GetVlf2Cci (
                 vehicle.GetPositionCci (), vehicle.GetSurfaceVelocityCci ())
                 ?? throw new InvalidOperationException ("The vehicle is not moving relative to the surface");
             var ecl = axis.Transform (
-                doubleQuat.Concatenate (dynamic, vehicle.Orbit.Parent.GetCci2Cce ()));
+                doubleQuat.Concatenate (vlf2Cci, vehicle.Orbit.Parent.GetCci2Cce ()));
             return referenceFrame.DirectionFromEcl (ecl).ToTuple ();
         }
 
