@@ -341,8 +341,7 @@ namespace KRPC.KSA.Services
 
             // The surface is the higher of bedrock and ocean level. With no ocean, negative
             // infinity lets bedrock win. A body that is not Celestial reports 0.
-            double surface = InternalBody is not Celestial celestial ? bedrock : Math.Max(bedrock, celestial.BodyTemplate.OceanReference?.Level ?? double.NegativeInfinity);
-            return surface;
+            return InternalBody is not Celestial celestial ? bedrock : Math.Max(bedrock, celestial.BodyTemplate.OceanReference?.Level ?? double.NegativeInfinity);
         }
 
         [KRPCMethod]
