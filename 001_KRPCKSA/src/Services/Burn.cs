@@ -250,9 +250,9 @@ namespace KRPC.KSA.Services
                 global::KSA.Orbit orbit = currentBurn.Patch.Orbit;
                 StateVectors state = orbit.GetStateVectorsAt(currentBurn.Time);
                 // The frame is undefined for degenerate state vectors, and then this throws.
-                if (VehicleReferenceFrameEx.GetVlf2Cci(state.PositionCci, state.VelocityCci) is not { } cci)
+                if (VehicleReferenceFrameEx.GetVlf2Cci(state.PositionCci, state.VelocityCci) is not { } vlf2Cci)
                     throw new InvalidOperationException("The burn has no orbital direction");
-                return doubleQuat.Concatenate(cci, orbit.Parent.GetCci2Cce());
+                return doubleQuat.Concatenate(vlf2Cci, orbit.Parent.GetCci2Cce());
             }
         }
 

@@ -187,17 +187,17 @@ namespace KRPC.KSA.Services
 		[KRPCMethod]
 		public IList<Vehicle> ActivateNextSequence()
 		{
-			var ksa = InternalVehicle;
+			var internalVehicle = InternalVehicle;
 
 			// Staging works only on the controlled vehicle. Any other vehicle is refused before
 			// anything changes.
-			if (ksa != global::KSA.Program.ControlledVehicle)
+			if (internalVehicle != global::KSA.Program.ControlledVehicle)
 				throw new InvalidOperationException("The vehicle is not the active vehicle");
 
 			// The vehicles are snapshotted before activation, so those that exist only afterwards
 			// can be picked out as separated.
 			var before = new HashSet<global::KSA.Vehicle>(Vehicles.All);
-			ksa.Parts.SequenceList.ActivateNextSequence(ksa);
+			internalVehicle.Parts.SequenceList.ActivateNextSequence(internalVehicle);
 
 			return Vehicles.Separated(before, SequenceSettleUpdates);
 		} // end
