@@ -6,7 +6,7 @@ using KRPC.Utils;
 using System;
 using System.Collections.Generic;
 
-using KSAServices = KSA.SpaceWeatherAlerts;
+using SpaceWeatherAlerts = KSA.SpaceWeatherAlerts;
 
 namespace KRPC.KSA.Services
 {
@@ -93,13 +93,13 @@ namespace KRPC.KSA.Services
 				return double.NaN;
 
 			// Both the arrival time and the band are computed for the current universe time.
-			return KSAServices.ForecastArrival(star.BodyTemplate.SpaceWeather, eruption, threat.ArrivalSeconds, now, ref band);
+			return SpaceWeatherAlerts.ForecastArrival(star.BodyTemplate.SpaceWeather, eruption, threat.ArrivalSeconds, now, ref band);
 		} // end
 
 		// Whether the eruption has flashed, has yet to arrive at the position, and is strong enough to count.
-		static bool IsIncoming(global::KSA.StellarBody star, in global::KSA.Eruption eruption, double3 positionEcl, double seconds, out KSAServices.Threat threat)
+		static bool IsIncoming(global::KSA.StellarBody star, in global::KSA.Eruption eruption, double3 positionEcl, double seconds, out SpaceWeatherAlerts.Threat threat)
 		{
-			threat = KSAServices.GetThreat(star, eruption, positionEcl);
+			threat = SpaceWeatherAlerts.GetThreat(star, eruption, positionEcl);
 
 			// The flash has already been seen, the arrival is still ahead and the spike is at
 			// least IncomingSpike. Any eruption failing one of these does not count.
@@ -145,7 +145,7 @@ namespace KRPC.KSA.Services
 
 				// Stars with no eruptions or out of reach are skipped before any eruption is
 				// checked.
-				if (weather.Eruptions is null || !KSAServices.IsWithinReach(distance))
+				if (weather.Eruptions is null || !SpaceWeatherAlerts.IsWithinReach(distance))
 					continue;
 
 				// An eruption at half the wind speed bounds how far back one still on its way can have started.
