@@ -150,8 +150,7 @@ namespace KRPC.KSA.Services
             ZoneLink? link = InternalZone.FindLink(zone.InternalZone);
             if (!link.HasValue)
                 throw new ArgumentException("The zone is not linked to this one");
-            var l = link.Value;
-            return [.. l.Hatches.Select(port => new DockingPort(new(port.Parent.FullPart), port))];
+            return [.. link.Value.Hatches.Select(port => new DockingPort(new(port.Parent.FullPart), port))];
         }
 
         /// <summary>
