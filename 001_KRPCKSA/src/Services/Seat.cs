@@ -114,15 +114,15 @@ public class Seat : Equatable<Seat>, IGameObjectState
             throw new InvalidOperationException("The kitten is incapacitated");
         // The target seat is emptied before the move and its occupant is restored if the move
         // fails, so a failed call leaves both seats as they were.
-        var assign = to.AssignedKittenHash;
-        if (assign != global::KSA.KeyHash.Zero)
+        var occupant = to.AssignedKittenHash;
+        if (occupant != global::KSA.KeyHash.Zero)
             global::KSA.Vehicle.SetSeatCrew(to, global::KSA.KeyHash.Zero, vehicle.Id, vehicle.HasLaunched);
         var result = global::KSA.Vehicle.MoveCrew(parts, entry.NameHash, to);
         // Domino is the only result treated as success.
         if (result != global::KSA.CrewMoveResult.Domino)
         {
-            if (assign != global::KSA.KeyHash.Zero)
-                global::KSA.Vehicle.SetSeatCrew(to, assign, vehicle.Id, vehicle.HasLaunched);
+            if (occupant != global::KSA.KeyHash.Zero)
+                global::KSA.Vehicle.SetSeatCrew(to, occupant, vehicle.Id, vehicle.HasLaunched);
             throw new InvalidOperationException("The kitten could not move seats: " + result);
         }
     }

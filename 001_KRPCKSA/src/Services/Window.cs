@@ -76,9 +76,9 @@ namespace KRPC.KSA.Services
             // The position is given relative to the screen, but ImGui positions
             // windows within the viewport, which may be offset from the screen.
             // Positions are converted to and from the viewport's coordinate space.
-            var viewport = ImGui.GetMainViewport ().Pos;
+            var viewportPos = ImGui.GetMainViewport ().Pos;
             if (setPosition) {
-                float2 pos = viewport + position;
+                float2 pos = viewportPos + position;
                 ImGui.SetNextWindowPos (in pos, ImGuiCond.Always);
             }
             if (setSize)
@@ -103,7 +103,7 @@ namespace KRPC.KSA.Services
 
                 // The window's position and size are read back each frame, so that
                 // dragging and resizing the window is reflected in subsequent reads.
-                position = ImGui.GetWindowPos () - viewport;
+                position = ImGui.GetWindowPos () - viewportPos;
                 size = ImGui.GetWindowSize ();
             } finally {
                 // ImGui requires End after every Begin, whatever Begin returned.
