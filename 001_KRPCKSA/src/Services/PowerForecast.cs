@@ -58,8 +58,7 @@ public class PowerForecast : Equatable<PowerForecast>, IGameObjectState
     [KRPCProperty]
     public float Charge {
         get {
-            global::KSA.PowerForecast forecast = Forecast;
-            return forecast.Charge.Value();
+            return Forecast.Charge.Value();
         }
     }
 
@@ -69,8 +68,7 @@ public class PowerForecast : Equatable<PowerForecast>, IGameObjectState
     [KRPCProperty]
     public float Draw {
         get {
-            global::KSA.PowerForecast forecast = Forecast;
-            return forecast.Draw.Value();
+            return Forecast.Draw.Value();
         }
     }
 
@@ -80,8 +78,7 @@ public class PowerForecast : Equatable<PowerForecast>, IGameObjectState
     [KRPCProperty]
     public float Supply {
         get {
-            global::KSA.PowerForecast forecast = Forecast;
-            return forecast.Supply.Value();
+            return Forecast.Supply.Value();
         }
     }
 
