@@ -69,7 +69,7 @@ namespace KRPC.KSA.Services
             if (Parent is not null)
                 Parent.Remove (this);
             else
-                KRPC.KSA.Utils.Windows.Remove ((Window)(object)this);
+                KRPC.KSA.Utils.Windows.Remove ((Window)this);
         }
 
         /// <summary>
