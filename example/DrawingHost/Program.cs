@@ -1,4 +1,4 @@
-// Example program that plays the Unity engine's part for the Drawing service (006_KRPCDrawing):
+// Example program that plays the Unity engine's part for the Drawing service (KRPC.Drawing):
 // it sets up a small star system in the game stand-in, starts the core with a Protobuf-over-TCP
 // server on 127.0.0.1 (port from the first argument, else the server's tcp_port setting), and
 // runs frames: the game clock, the core's update, the Drawing addon's Update and LateUpdate, and

@@ -9,7 +9,7 @@ using Xunit;
 namespace KRPC.Tests
 {
     /// <summary>
-    /// The gRPC server (003), made by the mod from a settings file and called as a gRPC client
+    /// The gRPC server, made by the mod from a settings file and called as a gRPC client
     /// does: each procedure a unary method, its message fields the parameters in order.
     /// </summary>
     public class GrpcTests
