@@ -132,12 +132,12 @@ namespace KRPC.Server.HTTP
             Array.Copy (buffer, bodyStart, body, 0, bodyLength);
             // Any bytes of a following pipelined request move to the start of the buffer.
             Consume (bodyStart + bodyLength);
-            string closes;
-            fields.TryGetValue ("connection", out closes);
-            closes = (closes ?? string.Empty).ToLowerInvariant ();
+            string connection;
+            fields.TryGetValue ("connection", out connection);
+            connection = (connection ?? string.Empty).ToLowerInvariant ();
             // HTTP/1.1 keeps the connection open unless "close" is given. HTTP/1.0 keeps it open
             // only with "keep-alive".
-            bool keepAlive = version == "HTTP/1.1" ? !closes.Contains ("close") : closes.Contains ("keep-alive");
+            bool keepAlive = version == "HTTP/1.1" ? !connection.Contains ("close") : connection.Contains ("keep-alive");
             return new HttpRequest (parts [0], parts [1], fields, body, keepAlive);
         }
 
