@@ -272,9 +272,9 @@ namespace KRPC.Server.Message
             Output = new OutputStream (this);
             // Only a transport with its own reader thread gets read-ahead off the game thread;
             // with other transports, data is read only from Update and Poll.
-            var raw = client.Stream as IReaderThreadStream;
-            if (raw != null)
-                raw.Received = ReadAheadOnReader;
+            var readerStream = client.Stream as IReaderThreadStream;
+            if (readerStream != null)
+                readerStream.Received = ReadAheadOnReader;
         }
 
         /// <summary>
