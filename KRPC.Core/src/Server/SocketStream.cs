@@ -233,7 +233,7 @@ namespace KRPC.Server
             try {
                 while (true) {
                     lock (receivedLock) {
-                        // Stop reading once this many requests are waiting unprocessed.
+                        // Stop reading once this many bytes are waiting unprocessed.
                         while (receivedBytes >= MaxUnreadBytes && !closed)
                             Monitor.Wait (receivedLock);
                         if (closed)
