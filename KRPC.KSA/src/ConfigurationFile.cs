@@ -148,8 +148,8 @@ namespace KRPC.KSA
             config.AdaptiveRateControl = GetBoolean(document, "adaptive_rate_control", config.AdaptiveRateControl);
             // Out of range values are clamped, not replaced by the default: 0 becomes 1 and 5000
             // becomes 1000. max_time_per_frame is kept within 100 to 1000000.
-            config.TargetFrameRate = (uint)Math.Clamp(GetUInt(document, "target_frame_rate", config.TargetFrameRate), 1u, 1000u);
-            config.MaxTimePerFrame = (uint)Math.Clamp(GetUInt(document, "max_time_per_frame", config.MaxTimePerFrame), 100u, 1000000u);
+            config.TargetFrameRate = Math.Clamp(GetUInt(document, "target_frame_rate", config.TargetFrameRate), 1u, 1000u);
+            config.MaxTimePerFrame = Math.Clamp(GetUInt(document, "max_time_per_frame", config.MaxTimePerFrame), 100u, 1000000u);
             // Not clamped, so any 32 bit unsigned value is taken.
             config.MaxCallWait = GetUInt(document, "max_call_wait", config.MaxCallWait);
             config.TickHoldTimeout = GetUInt(document, "tick_hold_timeout", config.TickHoldTimeout);
