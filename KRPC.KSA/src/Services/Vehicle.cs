@@ -796,13 +796,13 @@ namespace KRPC.KSA.Services
 			var time = new UniverseTime (ut);
 			// A null patch means the time lies past the end of the predicted trajectory, so no
 			// orbit point exists to anchor the burn.
-			var flight = vehicle.FlightPlan.TryFindPatch (time)
+			var patch = vehicle.FlightPlan.TryFindPatch (time)
 				?? throw new ArgumentException ("The time of the burn is beyond the predicted trajectory");
 			var burn = global::KSA.Burn.Create (
-				flight.Orbit.GetPointAt (time),
+				patch.Orbit.GetPointAt (time),
 				ut,
 				new double3 (prograde, normal, radial),
-				flight,
+				patch,
 				vehicle);
 			vehicle.FlightComputer.AddBurn (burn);
 			// The burn is already in the flight computer here; waiting only delays the reply until
@@ -898,8 +898,8 @@ namespace KRPC.KSA.Services
 		{
 			// The nose is taken to be the helm X axis. Because it is converted as a direction, the
 			// result has unit length whenever the rotation preserves length.
-			var body = double3.UnitX.Transform (InternalVehicle.GetHelm2Cce ());
-			return referenceFrame.DirectionFromEcl (body).ToTuple ();
+			var directionEcl = double3.UnitX.Transform (InternalVehicle.GetHelm2Cce ());
+			return referenceFrame.DirectionFromEcl (directionEcl).ToTuple ();
 		}
 
 		/// <summary>
