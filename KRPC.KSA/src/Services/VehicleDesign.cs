@@ -47,12 +47,12 @@ namespace KRPC.KSA.Services
         /// </summary>
         internal static VehicleSave Find (string name)
         {
-            var def = DefaultVehicleSaves.FindSave (name);
-            if (def is null)
+            var found = DefaultVehicleSaves.FindSave (name);
+            if (found is null)
                 foreach (var save in VehicleSaves.AsSpan ())
                     if (save.Id == name)
-                        def = save;
-            return def is not null && string.IsNullOrEmpty (def.VehicleSaveData.Character) ? def : null;
+                        found = save;
+            return found is not null && string.IsNullOrEmpty (found.VehicleSaveData.Character) ? found : null;
         }
 
         internal static List<VehicleDesign> All {
