@@ -104,7 +104,7 @@ namespace KRPC.KSA.Services
 
     /// <summary>
     /// A Battery module. Batteries store electricity for the equipment on a vehicle.
-    /// It can be created by calling <see cref="Part.Battery"/>.
+    /// It can be created by calling <see cref="Part.Batteries"/>.
     /// </summary>
     [KRPC.Service.Attributes.KRPCClass (Service = "KSA")]
     public class Battery : Equatable<Battery>, IGameObjectState
