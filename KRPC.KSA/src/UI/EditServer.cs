@@ -40,7 +40,7 @@ namespace KRPC.KSA.UI
 
         private readonly Configuration.Server server;
         private string name;
-        private int protocol;
+        private int protocolIndex;
 
         /// <summary>
         /// The text of each setting, by key. An empty text leaves the setting at its default.
@@ -51,7 +51,7 @@ namespace KRPC.KSA.UI
         {
             this.server = server;
             name = server.Name;
-            protocol = Array.IndexOf (Protocols, server.Protocol);
+            protocolIndex = Array.IndexOf (Protocols, server.Protocol);
             settings = new Dictionary<string, string> (server.Settings);
         }
 
@@ -61,11 +61,11 @@ namespace KRPC.KSA.UI
         public void Draw ()
         {
             MainWindow.DrawTextRow ("Name", "name", ref name, name.Trim ().Length == 0, charsDecimal: false);
-            MainWindow.DrawComboRow ("Protocol", "protocol", ProtocolNames, ref protocol);
-            if (protocol < 0)
+            MainWindow.DrawComboRow ("Protocol", "protocol", ProtocolNames, ref protocolIndex);
+            if (protocolIndex < 0)
                 return;
-            var prefix = Configuration.Server.SettingsPrefix (Protocols [protocol]);
-            foreach (var setting in ProtocolSettings [Protocols [protocol]]) {
+            var prefix = Configuration.Server.SettingsPrefix (Protocols [protocolIndex]);
+            foreach (var setting in ProtocolSettings [Protocols [protocolIndex]]) {
                 var key = prefix + setting.Item1;
                 settings.TryGetValue (key, out var text);
                 text = text ?? string.Empty;
@@ -85,7 +85,7 @@ namespace KRPC.KSA.UI
                 errors.Add ("The server name is empty");
                 valid = false;
             }
-            if (protocol < 0) {
+            if (protocolIndex < 0) {
                 errors.Add ("No protocol is chosen");
                 valid = false;
             }
@@ -94,7 +94,7 @@ namespace KRPC.KSA.UI
             return new Configuration.Server {
                 Id = server.Id,
                 Name = name.Trim (),
-                Protocol = Protocols [protocol],
+                Protocol = Protocols [protocolIndex],
                 // Empty texts are left out, so those settings take their defaults.
                 Settings = settings.Where (x => x.Value.Length > 0).ToDictionary (x => x.Key, x => x.Value)
             };
